@@ -1,0 +1,6 @@
+namespace Galsanor.Messaging {
+	public interface ISerializer {
+		byte[] Serialize(Message m);
+		Message Deserialize(byte[] bytes);
+	}
+}

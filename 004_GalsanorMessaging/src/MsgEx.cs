@@ -1,0 +1,385 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
+using System.Runtime.InteropServices;
+using System.Runtime.Serialization.Formatters;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Text;
+
+namespace Galsanor.Messaging {
+	/// <summary>
+	/// Фрейм должен всегда иметь длину кратную 4.
+	/// Это облегчает поиск по указанному шаблону байт и позволяет безопасно
+	/// проглатывать неформатованный мусор ДО НАЧАЛА фрейма, не дожидаясь формирования заголовка.
+	/// </summary>
+	[StructLayout(LayoutKind.Sequential, Pack = 1, Size = 16)]
+	class FrameHeader {
+		public static readonly byte[] FRAME_MARKER = Encoding.ASCII.GetBytes("!MSG");
+		public static readonly int Length = Marshal.SizeOf(new FrameHeader(0, FrameOptions.None));
+
+		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
+		public readonly byte[] frameStart;
+		[MarshalAs(UnmanagedType.U1)]
+		public readonly FrameOptions frameOptions;
+		[MarshalAs(UnmanagedType.U1)]
+		public readonly byte reserved1;
+		[MarshalAs(UnmanagedType.U1)]
+		public readonly byte reserved2;
+		[MarshalAs(UnmanagedType.U1)]
+		public readonly byte reserved3;
+		[MarshalAs(UnmanagedType.U1)]
+		public readonly byte reserved4;
+		[MarshalAs(UnmanagedType.U1)]
+		public readonly byte reserved5;
+		[MarshalAs(UnmanagedType.U4)]
+		public readonly int payloadLength;
+		[MarshalAs(UnmanagedType.U2)]
+		public readonly UInt16 crc16;
+
+		public FrameHeader() { }
+		public FrameHeader(int payloadLen, FrameOptions options) { frameStart = FRAME_MARKER; payloadLength = payloadLen; frameOptions = options; }
+
+		public static FrameHeader FromByteArray(byte[] buf, int offset) {
+			IntPtr ptr = Marshal.AllocHGlobal(Length);
+			Marshal.Copy(buf, offset, ptr, Length);
+			FrameHeader retval = new FrameHeader();
+			Marshal.PtrToStructure(ptr, retval);
+			Marshal.FreeHGlobal(ptr);
+			return retval;
+		}
+
+		public byte[] AsByteArray() {
+			int size = Marshal.SizeOf(this);
+			byte[] retval = new byte[size];
+			IntPtr tmpPtr = Marshal.AllocHGlobal(size);
+			Marshal.StructureToPtr(this, tmpPtr , true);
+			Marshal.Copy(tmpPtr, retval, 0, size);
+			Marshal.FreeHGlobal(tmpPtr);
+			BitConverter.GetBytes(FrameHeader.CRC16(retval, 0, size - sizeof(UInt16))).CopyTo(retval, size - sizeof(UInt16));
+			return retval;
+		}
+
+		public static ushort CRC16(byte[] buf, int offset, int len) {
+			UInt16 crc = 0;
+			while (len-- > 0) {
+				crc ^= (UInt16) (buf[offset++] << 8);
+				for (int i = 0; i < 8; ++i) {
+					if ((crc & 0x8000) != 0) {
+						crc = (UInt16) ((crc << 1) ^ 0x1021);
+					} else {
+						crc = (UInt16) (crc << 1);
+					}
+				}
+			}
+			return crc;
+		}
+	}
+
+	/// <summary>
+	/// обработчики направлений передачи GUI могут указывать наличие длительной операции
+	/// например: рассылка SMS
+	/// чтобы запретить прерывание по таймауту - аннотируйте класс Do_Request_Obj атрибутом [LongRunning]
+	/// </summary>
+	public class LongRunningAttribute : Attribute { }
+
+	[Serializable]
+	public abstract class Message {
+		public UInt64 Id { get; set; }
+	}
+
+	[Serializable]
+	public abstract class Request : Message { }
+
+	[Serializable]
+	public abstract class Response : Message {
+		public int Result { get; set; }
+		public string Message { get; set; }
+	}
+
+	[Serializable]
+	public abstract class Callback : Message { }
+
+	public class MessageExchanger {
+		internal class rcvSlot { // для доставки сообщения-ответа и идент. запрос. потока
+			internal Response respMsg;
+			internal ManualResetEvent evnt = new ManualResetEvent(false);
+		}
+
+		public string name;
+		private Stream stream;
+		private ISerializer serializer;
+		public Action<MessageExchanger, Request> OnRequest;
+		public Action<MessageExchanger, Callback> OnCallback;
+		public Action<MessageExchanger> OnChannelFailure;
+
+		private static UInt64 sequenceGen = 0;
+		private bool runAllowed = false;
+		private byte[] buf = new byte[8192];
+		private Dictionary<UInt64, rcvSlot> responseWaitDict = new Dictionary<UInt64, rcvSlot>();
+
+		public MessageExchanger(string name, Stream transportStream, ISerializer serializer) {
+			this.name = name;
+			stream = transportStream;
+			this.serializer = serializer;
+		}
+
+		public void Start() {
+			runAllowed = true;
+			Task.Factory.StartNew(
+				() => { messageReceiver(); },
+				TaskCreationOptions.LongRunning
+			);
+		}
+
+		public void Do() {
+			runAllowed = true;
+			messageReceiver();
+		}
+
+		public void Stop() {
+			runAllowed = false;
+			try { stream?.Close(); }
+			catch { }
+		}
+
+		internal void messageReceiver() {
+			Thread.CurrentThread.Name = "mx_" + name + "_RX_thread";
+			int bytesInBuf = 0;
+
+			try {
+				while (runAllowed) { // выход при ошибке в потоке
+					int idx = -1;
+					FrameHeader f;
+					Message msg;
+
+					do { // hdr.mgk not found in buffer
+						if (bytesInBuf == 0) { // нет дальнейших данных для поиска
+							int bytesRead = stream.Read(buf, 0, buf.Length);
+							if (bytesRead == 0) {
+								return; // do not throw exception, it just closed
+							}
+							bytesInBuf = bytesRead;
+						}
+
+						idx = Search(buf, bytesInBuf, FrameHeader.FRAME_MARKER);
+						if (idx >= 0) { // frame starts at idx, but before there maybe some unformatted garbage
+							Array.Copy(buf, idx, buf, 0, bytesInBuf - idx); // shift to left what found
+							bytesInBuf -= idx;
+							idx = 0;
+						} else { // маркер не найден - отбросить мусор и читать дальше
+							bytesInBuf = 0;
+						}
+					} while (idx < 0);
+					// at this point, hdr.mgk is at the beginning of buffer for sure
+
+					while (bytesInBuf < FrameHeader.Length) { // дочитать заголовок целиком
+						int bytesRead = stream.Read(buf, bytesInBuf, buf.Length - bytesInBuf);
+						if (bytesRead == 0) {
+							return;
+						}
+						bytesInBuf += bytesRead;
+					}
+
+					f = FrameHeader.FromByteArray(buf, 0);
+
+					if (FrameHeader.CRC16(buf, 0, FrameHeader.Length - 2) != f.crc16) {
+						buf[0] = buf[1] = buf[2] = buf[3] = 0;
+						continue; // try to restart search with this frame cleaned up for sure
+					}
+
+					using (MemoryStream ms = new MemoryStream()) {
+						int payloadLengthInBuffer = Math.Min(f.payloadLength, bytesInBuf - FrameHeader.Length);
+						ms.Write(buf, FrameHeader.Length, payloadLengthInBuffer); // copy portion of payload mistakenly left after hdr in buf
+						int bytesLeftInBuf = bytesInBuf - (FrameHeader.Length + payloadLengthInBuffer);
+
+						// сдвиг остатка буфера чтобы обеспечить возможность поиска разделителя следующего фрейма, который может тут начаться
+						Array.Copy(buf, FrameHeader.Length + payloadLengthInBuffer, buf, 0, bytesLeftInBuf);
+						bytesInBuf = bytesLeftInBuf;
+
+						while (ms.Length < f.payloadLength) {
+							// read missing portions of payload if required
+							int bytesToRead = Math.Min(buf.Length, f.payloadLength - (int) ms.Length);
+							int bytesRead = stream.Read(buf, 0, bytesToRead);
+
+							if (bytesRead == 0) {
+								return; // remote server disconnected
+							}
+							ms.Write(buf, 0, bytesRead);
+						}
+
+						msg = serializer.Deserialize(ms.ToArray());
+					}
+					processMessage(msg);
+				}
+				return;
+			}
+			catch (Exception) {
+				return; // thread return from I/O error or interrupt, ignore any network error
+			}
+			finally {
+				if (runAllowed) { // остановлены извне, это уже штатный режим - не запускаем процесс рестарта
+					OnChannelFailure?.Invoke(this);
+				}
+
+				Stop();
+			}
+		}
+
+		private void processMessage(Message m) {
+			if (m is Request) {
+				try { OnRequest?.Invoke(this, (Request) m); }
+				catch { }
+			} else if (m is Response) { // доставить ответ воткнувшемуся в ожидание потоку
+				Response resp = m as Response;
+				lock (responseWaitDict) {
+					if (responseWaitDict.TryGetValue(resp.Id, out rcvSlot slot)) {
+						slot.respMsg = resp;
+						slot.evnt.Set();
+					}
+				}
+			} else if (m is Callback) {
+				try { OnCallback?.Invoke(this, (Callback) m); }
+				catch { }
+			}
+		}
+
+		private int Search(byte[] src, int srcLen, byte[] pattern) {
+			int maxFirstCharSlot = srcLen - pattern.Length + 1;
+			for (int i = 0; i < maxFirstCharSlot; i++) {
+				// look for first byte
+				if (src[i] != pattern[0])
+					continue;
+
+				// check rest of byte
+				for (int j = pattern.Length - 1; j >= 1; j--) {
+					if (src[i + j] != pattern[j])
+						break; // mismatch, go to next i
+
+					if (j == 1) // все шаблонные байты проверены - возвращаем найденный индекс
+						return i;
+				}
+			}
+			return -1;
+		}
+
+		private byte[] MessageToFrame(Message m) {
+			byte[] bytes = serializer.Serialize(m);
+			int payloadLength = bytes.Length;
+			byte[] frameBuf = new byte[FrameHeader.Length + payloadLength];
+			FrameHeader hdr = new FrameHeader(payloadLength, FrameOptions.None);
+			hdr.AsByteArray().CopyTo(frameBuf, 0); // первое копирование
+			bytes.CopyTo(frameBuf, FrameHeader.Length); // второе копирование
+			return frameBuf;
+		}
+
+		private void sendMessage(Message m) {
+			byte[] buf = MessageToFrame(m);
+			lock (stream) {
+				try { stream.Write(buf, 0, buf.Length); }
+				catch (Exception) {
+					Stop(); // остановить чтение с разорванного канала
+					OnChannelFailure?.Invoke(this);
+				}
+			}
+		}
+
+		/// <summary>
+		/// отправить уведомление
+		/// </summary>
+		/// <param name="cm"></param>
+		public void DoCallback(Callback cm) {
+			sendMessage(cm);
+		}
+
+		/// <summary>
+		/// Отправить ответ на запрос
+		/// </summary>
+		/// <param name="originatingRequest">входящий запрос</param>
+		/// <param name="responseMsg">ответное сообщение</param>
+		/// <param name="result">код результата</param>
+		/// <param name="resultDescription">описание</param>
+		public void Respond(Request originatingRequest, Response responseMsg, int result, string resultDescription = null) {
+			responseMsg.Id = originatingRequest.Id;
+			responseMsg.Result = result;
+			responseMsg.Message = resultDescription;
+			sendMessage(responseMsg);
+		}
+
+		/// <summary>
+		/// Отправить запрос и дождаться ответа
+		/// </summary>
+		/// <param name="req">сообщение-запрос</param>
+		/// <param name="reqTimeout">таймаут ожидания ответа</param>
+		/// <returns>ответ</returns>
+		public Response Request(Request req, int? reqTimeout = null) {
+			rcvSlot slot = new rcvSlot();
+			lock (responseWaitDict) {
+				req.Id = sequenceGen++;
+				responseWaitDict.Add(req.Id, slot);
+			}
+
+			try {
+				sendMessage(req);
+				if (slot.evnt.WaitOne(reqTimeout.HasValue ? reqTimeout.Value : -1)) {
+					return slot.respMsg;
+				}
+				throw new TimeoutException("таймаут вызова удалённого метода");
+			}
+			finally {
+				lock (responseWaitDict) {
+					responseWaitDict.Remove(req.Id);
+				}
+			}
+		}
+	} // class MessageExchanger
+
+	public class BinaryFormatterSerializer : ISerializer {
+		private readonly BinaryFormatter _formatter = new BinaryFormatter();
+
+		public byte[] Serialize(Message m) {
+			if (m == null)
+				return null;
+
+			using (MemoryStream ms = new MemoryStream()) {
+				_formatter.Serialize(ms, m);
+				return ms.ToArray();
+			}
+		}
+
+		public Message Deserialize(byte[] bytes) {
+			using (MemoryStream mStream = new MemoryStream(bytes)) {
+				return (Message) _formatter.Deserialize(mStream);
+			}
+		}
+	}
+
+	/// <summary>
+	/// util. вспомогательные функции
+	/// </summary>
+	public class Utils {
+		public static Type StringToType(string configName) {
+			try {
+				return Type.GetType(configName);
+			}
+			catch(Exception e) {
+				Console.WriteLine(e);
+			}
+			return null;
+		}
+
+		internal class DefaultTypeMaker { // для получения значения по умолчанию для типа по рантайм указателю
+			public object GetDefault(Type t) {
+				return GetType().GetMethod("GetDefaultGeneric").MakeGenericMethod(t).Invoke(this, null);
+			}
+			public T GetDefaultGeneric<T>() { return default; }
+		}
+
+		public static object GetDefaultType(Type t) {
+			DefaultTypeMaker dtm = new DefaultTypeMaker();
+			return dtm.GetDefault(t);
+		}
+	}
+}
