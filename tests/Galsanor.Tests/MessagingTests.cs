@@ -90,7 +90,7 @@ namespace Galsanor.Tests {
 			foreach (int[] part in new[] { new[] { 0, 10 }, new[] { 10, 20 } }) {
 				s.Write(split, part[0], part[1]);
 				Thread.Sleep(100);
-				Assert.Equal(0, got.Count);
+				Assert.Empty(got);
 			}
 			s.Write(split, 30, split.Length - 30);
 			Assert.True(got.TryTake(out string t3, 5000));
@@ -121,10 +121,10 @@ namespace Galsanor.Tests {
 
 		[Fact]
 		public void UtilsResolveTypesAndDefaults() {
-			Assert.Equal(typeof(Guid), Utils.StringToType("System.Guid"));
-			Assert.Null(Utils.StringToType("No.Such.Type"));
-			Assert.Equal(0, Utils.GetDefaultType(typeof(int)));
-			Assert.Null(Utils.GetDefaultType(typeof(string)));
+			Assert.Equal(typeof(Guid), Messaging.Utils.StringToType("System.Guid"));
+			Assert.Null(Messaging.Utils.StringToType("No.Such.Type"));
+			Assert.Equal(0, Messaging.Utils.GetDefaultType(typeof(int)));
+			Assert.Null(Messaging.Utils.GetDefaultType(typeof(string)));
 		}
 	}
 }

@@ -28,8 +28,8 @@ namespace Galsanor.Comms.Connections {
 
 		public SerialPortExConnection(int readTimeout, String portName, BaudRate baudRate, StopBits stopBits) : base(readTimeout, portName) {
 
-			// BaudRate.none falls back to 2400 baud.
-			int baudRate1 = (int)(baudRate == BaudRate.none ? BaudRate.rate2400 : baudRate); //by default 2400
+			// BaudRate.NONE falls back to 2400 baud.
+			int baudRate1 = (int)(baudRate == BaudRate.NONE ? BaudRate.rate2400 : baudRate); //by default 2400
 
 			System.IO.Ports.StopBits sb;
 			switch (stopBits) {
