@@ -15,23 +15,7 @@ namespace Galsanor.Tests {
 	/// </summary>
 	[Collection("modem")]
 	public class ModemTests {
-		static ModemTests() {
-			// On a new machine the modem class key exists only once a modem is installed.
-			Registry.LocalMachine.CreateSubKey(ModemManager.HKLM_MODEM_BASE).Close();
-		}
-
-		/// <summary>
-		/// Sets the stand-in's lines and waits until the modem manager has taken the change.
-		/// </summary>
-		static void setLines(string lines) {
-			Environment.SetEnvironmentVariable("TAPI_LINES", lines);
-			var names = lines.Split(';').Select(l => l.Split('=')[0]).ToArray();
-			for (int i = 0; i < 50; i++) {
-				var have = ModemManager.Instance.Modems.Select(m => m.Name).ToArray();
-				if (names.All(have.Contains) && have.All(names.Contains)) return;
-				Thread.Sleep(100);
-			}
-		}
+		static void setLines(string lines) { MeterLines.SetLines(lines); }
 
 		[Fact]
 		public void ModemDialsCarriesBytesAndHangsUp() {

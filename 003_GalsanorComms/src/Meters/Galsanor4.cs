@@ -5,7 +5,14 @@ namespace Galsanor.Meters {
 	/// <summary>
 	/// Meters of the M4 bus.
 	/// </summary>
-	public class Galsanor4 {
+	public abstract class Galsanor4 : Meter {
+		protected Galsanor4(ChannelDef[] channels, TagDef[] tags) : base(channels, tags) { }
+
+		/// <summary>
+		/// The code the meter reports for its model when a session starts.
+		/// </summary>
+		public abstract ushort ModelCode { get; }
+
 		/// <summary>
 		/// Legacy frame checksum: the complement of the byte sum.
 		/// </summary>
@@ -19,7 +26,9 @@ namespace Galsanor.Meters {
 	/// <summary>
 	/// M4 meters with tagged parameters, read and written in extended frames.
 	/// </summary>
-	public class Galsanor4M : Galsanor4 {
+	public abstract class Galsanor4M : Galsanor4 {
+		protected Galsanor4M(ChannelDef[] channels, TagDef[] tags) : base(channels, tags) { }
+
 		public const byte TAG_OCTETS = 0x04, TAG_NULL = 0x05, TAG_TEXT = 0x16, TAG_UINT = 0x41, TAG_INT = 0x42, TAG_FLOAT = 0x43,
 			TAG_ACK = 0x46, TAG_TIME = 0x47, TAG_DATE = 0x48, TAG_PNUM = 0x4A, TAG_FLAGS = 0x4B, TAG_ERR = 0x55;
 
@@ -78,5 +87,19 @@ namespace Galsanor.Meters {
 				default: throw new ArgumentException("тип значения не поддерживается: " + value.GetType().Name);
 			}
 		}
+	}
+
+	/// <summary>
+	/// Older M4 meters, whose parameters are read from the meter's memory.
+	/// </summary>
+	public abstract class Galsanor4L : Galsanor4 {
+		protected Galsanor4L(ChannelDef[] channels, TagDef[] tags) : base(channels, tags) { }
+	}
+
+	/// <summary>
+	/// Meters of the SPBus.
+	/// </summary>
+	public abstract class Galsanor6 : Meter {
+		protected Galsanor6(ChannelDef[] channels, TagDef[] tags, ContainerDef[] containers) : base(channels, tags, containers) { }
 	}
 }

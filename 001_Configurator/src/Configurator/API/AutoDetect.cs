@@ -42,7 +42,7 @@ namespace Configurator.API
                 // get an 8000 timeout, and every other line keeps its own ReadTimeout.
                 lock (this)
                     m = Protocol.AutodetectSPT(connection, (connection is SerialConnection && baud != BaudRate.NONE) ?
-                        (connection as SerialConnection).BaudRate : BaudRate.NONE, (connection is ModemConnection) ? 8000 : connection.ReadTimeout, SPBUS, M4_0, autoBaud, transitional ? (byte?)own : null, transitional ? (byte?)dev : null, out _, out _, out _);
+                        (connection as SerialConnection).BaudRate : BaudRate.NONE, (connection is TapiModemConnection) ? 8000 : connection.ReadTimeout, SPBUS, M4_0, autoBaud, transitional ? (byte?)own : null, transitional ? (byte?)dev : null, out _, out _, out _);
                 // When autodetection finds no meter, the caller receives null rather than an
                 // exception.
                 if (m == null)

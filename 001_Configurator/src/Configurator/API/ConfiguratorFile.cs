@@ -6,8 +6,6 @@ using System.Linq;
 
 using Galsanor.Meters;
 using Galsanor;
-using Devices.dotNetAPI;
-using Galsanor.Documents;
 
 namespace Configurator.API
 {

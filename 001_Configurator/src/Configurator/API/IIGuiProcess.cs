@@ -1,5 +1,4 @@
 using FastReport;
-using Galsanor.Comms.Connections.UsbCom;
 using Galsanor.Meters;
 using System;
 using System.Data;

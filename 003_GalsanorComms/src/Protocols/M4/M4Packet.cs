@@ -89,20 +89,4 @@ namespace Galsanor.Comms.Protocols.M4 {
 			return p;
 		}
 	}
-
-	public class M4Protocol : Protocol {
-		/// <summary>
-		/// Legacy responses carry no length: it follows from the function code (null where it does not).
-		/// </summary>
-		public static int? GetLegacyResponseDataLen(M4Opcode fn) {
-			switch (fn) {
-				case M4Opcode.SessionStart: return 3;
-				case M4Opcode.ReadFlash: return 64;
-				case M4Opcode.ReadRam: return 16;
-				case M4Opcode.WriteParam: return 0;
-				case M4Opcode.Error: return 1;
-				default: return null;
-			}
-		}
-	}
 }
