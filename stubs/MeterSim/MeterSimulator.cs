@@ -213,8 +213,31 @@ namespace MeterSim {
 						rsp.Data = result.ToArray();
 						return;
 					}
+				case M4Opcode.ArchiveRead when Meter is Galsanor4M: {
+						var t = tags(d);
+						var p = t[0][0];
+						var def = find(p.ch, p.ord, null);
+						if (def == null || def.Kind != TagKind.Archive) throw new M4Error(ErrorCode.UnknownParameter);
+						Galsanor4M.ParseTag(t[1][0].raw, 0, out object from);
+						Galsanor4M.ParseTag(t[2][0].raw, 0, out object to);
+						rsp.FunctionCode = M4Opcode.ArchiveRead_Rsp;
+						rsp.Data = Archive(p.ch, M4Protocol.FromMeterTime((uint) from), M4Protocol.FromMeterTime((uint) to))
+							.SelectMany(r => Galsanor4M.MakeTag(M4Protocol.MeterTime(r.Key)).Concat(Galsanor4M.MakeTag(r.Value))).ToArray();
+						return;
+					}
 				default:
 					throw new M4Error(ErrorCode.UnknownFunction);
+			}
+		}
+
+		/// <summary>
+		/// The hourly archive: a record at each whole hour from..to up to the meter's clock, 1000 at most.
+		/// </summary>
+		public IEnumerable<KeyValuePair<DateTime, float>> Archive(int ch, DateTime from, DateTime to) {
+			var t = new DateTime(from.Year, from.Month, from.Day, from.Hour, 0, 0);
+			if (t < from) t = t.AddHours(1);
+			for (int n = 0; t <= to && t <= DateTime.Now && n < 1000; t = t.AddHours(1), n++) {
+				yield return new KeyValuePair<DateTime, float>(t, ch + (float) ((t - new DateTime(2000, 1, 1)).TotalHours % 100) / 10);
 			}
 		}
 
@@ -308,6 +331,17 @@ namespace MeterSim {
 						var def = find6(f, f[2] == "" ? (int?) null : int.Parse(f[2]));
 						rsp.Func = SPBusFunc.WriteResult;
 						rsp.Records.Add(new SPBusRecord(write(def, int.Parse(f[0]), f[3], (byte) (f[5] == "*" ? 1 : 0xFF)) ?? ""));
+						return;
+					}
+				case SPBusFunc.ReadArchive: {
+						var f = req.Records[0].Fields;
+						var def = find6(f, null);
+						if (def.Kind != TagKind.Archive) throw new ArgumentException("параметр " + f[1] + " не архивный");
+						rsp.Func = SPBusFunc.ArchiveValues;
+						rsp.Records.Add(req.Records[0]);
+						foreach (var r in Archive(int.Parse(f[0]), DateTime.ParseExact(f[2], SPBusProtocol.TIME_FORMAT, null), DateTime.ParseExact(f[3], SPBusProtocol.TIME_FORMAT, null))) {
+							rsp.Records.Add(new SPBusRecord(r.Key.ToString(SPBusProtocol.TIME_FORMAT), r.Value.ToString(CultureInfo.InvariantCulture), def.Units));
+						}
 						return;
 					}
 				default:

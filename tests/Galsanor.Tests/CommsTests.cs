@@ -109,7 +109,7 @@ namespace Galsanor.Tests {
 	}
 
 	public class RadiusTests {
-		static int freePort() {
+		public static int FreePort() {
 			var l = new TcpListener(IPAddress.Loopback, 0);
 			l.Start();
 			int p = ((IPEndPoint) l.LocalEndpoint).Port;
@@ -120,7 +120,7 @@ namespace Galsanor.Tests {
 		[Fact]
 		public void RemoteBusCarriesBytesAndIsReleasedOnClose() {
 			using (var pty = new Pty()) {
-				int port = freePort();
+				int port = FreePort();
 				using (var server = new Radius.RadiusServer(port, "operator:secret", "RS1:1=" + pty.Near, TimeSpan.FromMinutes(1))) {
 					var conn = new RadiusWcfConnection(2000, "localhost", (ushort) port, "operator", "secret", "RS1", 1);
 					conn.Open();
@@ -144,7 +144,7 @@ namespace Galsanor.Tests {
 
 		[Fact]
 		public void WrongPasswordFailsFatallyAndKeepsFailing() {
-			int port = freePort();
+			int port = FreePort();
 			using (new Radius.RadiusServer(port, "operator:secret", "RS1:1=/tmp/none", TimeSpan.FromMinutes(1))) {
 				var conn = new RadiusWcfConnection(1000, "localhost", (ushort) port, "operator", "wrong", "RS1", 1);
 				var first = Assert.Throws<ECommException>(() => conn.Open());
@@ -157,7 +157,7 @@ namespace Galsanor.Tests {
 		[Fact]
 		public void ProxyRoutesCallbacksAndEndsTimeslotsOnClose() {
 			using (var pty = new Pty()) {
-				int port = freePort();
+				int port = FreePort();
 				using (new Radius.RadiusServer(port, "operator:secret", "RS2:1=" + pty.Near, TimeSpan.FromMinutes(1))) {
 					var proxy = new RadiusProxy(1, "localhost", port, "operator", "secret", "tests", out bool ok);
 					Assert.True(ok);

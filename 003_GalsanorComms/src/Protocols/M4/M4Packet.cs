@@ -13,6 +13,8 @@ namespace Galsanor.Comms.Protocols.M4 {
 		NormWrite = 0x77,
 		NormWrite_Rsp = 0x78,
 		PeriodicData_Write = 0x14,
+		ArchiveRead = 0x61,
+		ArchiveRead_Rsp = 0x62,
 		Extended = 0x90
 	}
 

@@ -203,6 +203,32 @@ namespace Galsanor.Comms.Protocols.M4 {
 			}
 		}
 
+		static readonly DateTime epoch = new DateTime(2000, 1, 1);
+
+		/// <summary>
+		/// Seconds from 2000-01-01 by the meter's clock, as archive records are stamped.
+		/// </summary>
+		public static uint MeterTime(DateTime t) { return (uint) Math.Max(0, (t - epoch).TotalSeconds); }
+		public static DateTime FromMeterTime(uint seconds) { return epoch.AddSeconds(seconds); }
+
+		/// <summary>
+		/// The archive records of a parameter stamped from..to by the meter's clock: the request gives
+		/// the parameter and the two times, the reply a time and a value per record.
+		/// </summary>
+		public List<KeyValuePair<DateTime, object>> ReadArchiveM4(Galsanor4M meter, byte? dev, int channel, int ordinal, DateTime from, DateTime to) {
+			var p = extended(dev, M4Opcode.ArchiveRead, new[] { pnum(channel, ordinal), Galsanor4M.MakeTag(MeterTime(from)), Galsanor4M.MakeTag(MeterTime(to)) });
+			if (p.FunctionCode != M4Opcode.ArchiveRead_Rsp) throw deviceError("неожиданный ответ " + p.FunctionCode);
+			var records = new List<KeyValuePair<DateTime, object>>();
+			for (int j = 0; j < p.Data.Length;) {
+				byte tag = p.Data[j];
+				j += Galsanor4M.ParseTag(p.Data, j, out object t);
+				if (tag == Galsanor4M.TAG_ERR) throw deviceError("ошибка прибора: " + ((ErrorCode) (byte) t).GetDescription());
+				j += Galsanor4M.ParseTag(p.Data, j, out object v);
+				records.Add(new KeyValuePair<DateTime, object>(FromMeterTime((uint) t), v));
+			}
+			return records;
+		}
+
 		public override DateTime GetDeviceClock(Meter m, byte? own, byte? dev) {
 			var tags = new[] { new DataTag(m.Tags.Find("ОБЩ", "дата")), new DataTag(m.Tags.Find("ОБЩ", "время")) };
 			if (m is Galsanor4L) {

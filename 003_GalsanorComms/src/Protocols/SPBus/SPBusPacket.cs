@@ -5,7 +5,7 @@ using System.Text;
 
 namespace Galsanor.Comms.Protocols.SPBus {
 	public enum SPBusFunc : byte {
-		ReadTags = 0x1D, TagValues = 0x03, ReadIndexTags = 0x0C, IndexTagValues = 0x14, WriteTag = 0x0A, WriteResult = 0x0B, Error = 0x21
+		ReadTags = 0x1D, TagValues = 0x03, ReadIndexTags = 0x0C, IndexTagValues = 0x14, WriteTag = 0x0A, WriteResult = 0x0B, ReadArchive = 0x18, ArchiveValues = 0x19, Error = 0x21
 	}
 
 	public class SPBusRecord {

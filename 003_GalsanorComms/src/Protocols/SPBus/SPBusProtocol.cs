@@ -102,6 +102,21 @@ namespace Galsanor.Comms.Protocols.SPBus {
 			return p.Records.Count > 0 ? p.Records[0].Fields.ElementAtOrDefault(0) ?? "" : "";
 		}
 
+		public const string TIME_FORMAT = "dd.MM.yy HH:mm:ss";
+
+		/// <summary>
+		/// The archive records of a parameter stamped from..to by the meter's clock: the reply repeats
+		/// the request's record, then gives a time, a value and a unit per record.
+		/// </summary>
+		public void readArchive(int? own, int? dev, int channel, int ordinal, DateTime from, DateTime to, out DateTime[] times, out string[] values, out string[] eus) {
+			var req = request(own, dev, "", SPBusFunc.ReadArchive);
+			req.Records.Add(new SPBusRecord(channel.ToString(), ordinal.ToString(), from.ToString(TIME_FORMAT), to.ToString(TIME_FORMAT)));
+			var records = exchange(req, SPBusFunc.ArchiveValues).Records.Skip(1).ToArray();
+			times = records.Select(r => DateTime.ParseExact(r.Fields[0], TIME_FORMAT, null)).ToArray();
+			values = records.Select(r => r.Fields.ElementAtOrDefault(1) ?? "").ToArray();
+			eus = records.Select(r => r.Fields.ElementAtOrDefault(2) ?? "").ToArray();
+		}
+
 		public override DateTime GetDeviceClock(Meter m, byte? own, byte? dev) {
 			readTags(own, dev, "", new[] { 0, 0 }, new[] { 60, 61 }, out string[] values, out _);
 			return parseClock(values[0], values[1]);
