@@ -18,7 +18,6 @@ using Galsanor.Comms.Win;
 using Galsanor.Meters;
 
 using Aga.Controls.Tree;
-using CrashReporterDotNET;
 
 namespace Galsanor.DAS.UI
 {
