@@ -33,9 +33,15 @@ namespace Galsanor {
 		/// </summary>
 		static string dasDirectory => ConfigurationManager.AppSettings["DasDirectory"] ?? Path.GetDirectoryName(typeof(Loader).Assembly.Location);
 
+		/// <summary>
+		/// DAS.exe.config. Mono's Save writes only the settings marked modified and drops the rest, so
+		/// every setting is marked.
+		/// </summary>
 		public static Configuration getExeConfig() {
-			return ConfigurationManager.OpenMappedExeConfiguration(
+			var c = ConfigurationManager.OpenMappedExeConfiguration(
 				new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(dasDirectory, "DAS.exe.config") }, ConfigurationUserLevel.None);
+			foreach (KeyValueConfigurationElement e in c.AppSettings.Settings) e.Value = e.Value;
+			return c;
 		}
 
 		public static string Port {

@@ -42,6 +42,8 @@ namespace JWC {
 
 		public void SaveToAppSettings() {
 			var cfg = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+			// Mono saves only the settings marked modified, so the others are marked to keep them.
+			foreach (KeyValueConfigurationElement e in cfg.AppSettings.Settings) e.Value = e.Value;
 			for (int i = 1; i <= MAX; i++) {
 				cfg.AppSettings.Settings.Remove("MruFile" + i);
 				if (i <= files.Count) cfg.AppSettings.Settings.Add("MruFile" + i, files[i - 1]);

@@ -42,7 +42,12 @@ namespace Galsanor.Tests {
 			int radiusPort = RadiusTests.FreePort(), port = RadiusTests.FreePort();
 			radius = new Radius.RadiusServer(radiusPort, "das:pw", "RS6:1=" + Pty6.Near, TimeSpan.FromHours(1));
 			DataServer.ShutdownHandler = reason => { };
-			DataServer.Instance.Host(port.ToString());
+			// The window finds the server at the port of DAS.exe.config.
+			var exe = Loader.getExeConfig();
+			exe.AppSettings.Settings.Remove("DataServerPort");
+			exe.AppSettings.Settings.Add("DataServerPort", port.ToString());
+			exe.Save();
+			DataServer.Instance.Host(null);
 			this.port = port.ToString();
 			Server = Connect();
 			BuildConfig(radiusPort).Save(ConfigFile);
@@ -92,7 +97,7 @@ namespace Galsanor.Tests {
 	}
 
 	[Collection("modem")]
-	public class DataServerTests : IClassFixture<DasFixture> {
+	public class DataServerTests {
 		readonly DasFixture das;
 		IServerControl srv => das.Server;
 

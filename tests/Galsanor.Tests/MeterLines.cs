@@ -13,7 +13,7 @@ namespace Galsanor.Tests {
 	/// the tests that dial run one at a time, with a meter stand-in of each family behind a line.
 	/// </summary>
 	[CollectionDefinition("modem")]
-	public class ModemCollection : ICollectionFixture<MeterLines> { }
+	public class ModemCollection : ICollectionFixture<MeterLines>, ICollectionFixture<DasFixture> { }
 
 	public sealed class MeterLines : IDisposable {
 		public readonly Pty Pty4L = new Pty(), Pty4M = new Pty(), Pty6 = new Pty();

@@ -1,0 +1,75 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.Threading;
+using Galsanor.Core;
+using Xunit;
+
+namespace Galsanor.Tests {
+	/// <summary>
+	/// DAS.exe as it is started: with its window, and as a service under mono-service, from a folder
+	/// of its own with its own port.
+	/// </summary>
+	public sealed class DasProcessTests : IDisposable {
+		readonly string dir = Path.Combine(Path.GetTempPath(), "das-run-" + Guid.NewGuid().ToString("N"));
+		readonly int port = RadiusTests.FreePort();
+
+		public DasProcessTests() {
+			Directory.CreateDirectory(dir);
+			string bin = Path.GetDirectoryName(typeof(DasProcessTests).Assembly.Location);
+			foreach (var f in Directory.GetFiles(bin).Where(f => f.EndsWith(".dll") || f.EndsWith("DAS.exe"))) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+			File.WriteAllText(Path.Combine(dir, "DAS.exe.config"),
+				"<?xml version=\"1.0\"?><configuration><appSettings><add key=\"DataServerPort\" value=\"" + port + "\" /></appSettings></configuration>");
+		}
+
+		public void Dispose() {
+			try { Directory.Delete(dir, true); } catch { }
+		}
+
+		bool answers() {
+			try {
+				using (var c = new TcpClient()) c.Connect("localhost", port);
+				return true;
+			} catch (SocketException) {
+				return false;
+			}
+		}
+
+		void waitFor(bool up) {
+			for (int i = 0; i < 300 && answers() != up; i++) Thread.Sleep(100);
+			Assert.Equal(up, answers());
+		}
+
+		IServerControl client() {
+			return new ChannelFactory<IServerControl>(Loader.netTcpBinding, new EndpointAddress(Loader.GetServerUri(port.ToString(), "control"))).CreateChannel();
+		}
+
+		Process start(string program, string args) {
+			return Process.Start(new ProcessStartInfo(program, args) { WorkingDirectory = dir, UseShellExecute = false });
+		}
+
+		[Fact]
+		public void WindowStartsTheServerAndEndsWithItsShutdown() {
+			using (var das = start("mono", "DAS.exe")) {
+				waitFor(true);
+				client().UI_GetServerState(out OpcServerState state, out _, out _);
+				Assert.Equal(OpcServerState.НетКонфигурации, state);
+				client().Shutdown("тест");
+				Assert.True(das.WaitForExit(20000));
+			}
+		}
+
+		[Fact]
+		public void ServiceRunsTheServerAloneUntilStopped() {
+			string lockFile = Path.Combine(dir, "das.lock");
+			start("mono-service", "-l:" + lockFile + " -d:" + dir + " DAS.exe").WaitForExit(10000);
+			waitFor(true);
+			Assert.Equal(0, client().DaClientCount);
+			start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit(5000);
+			waitFor(false);
+		}
+	}
+}
