@@ -35,7 +35,7 @@ namespace Galsanor.Core {
 		OpcServerState state = OpcServerState.НетКонфигурации;
 		CommsLogLevel minLevel = CommsLogLevel.Debug;
 		readonly List<ServerEvent> events = new List<ServerEvent>();
-		internal int daClients, hdaClients;
+		internal int daClientCount, hdaClientCount;
 		Dictionary<string, CItem> items = new Dictionary<string, CItem>();
 		readonly Dictionary<CBus, BusLink> buses = new Dictionary<CBus, BusLink>();
 		volatile bool cancelIO;
@@ -108,8 +108,8 @@ namespace Galsanor.Core {
 			}
 		}
 
-		public int DaClientCount => daClients;
-		public int HdaClientCount => hdaClients;
+		public int DaClientCount => daClientCount;
+		public int HdaClientCount => hdaClientCount;
 
 		public OpcServerState State => state;
 
@@ -195,8 +195,8 @@ namespace Galsanor.Core {
 
 		public ServerEvent[] UI_GetServerState(out OpcServerState state, out int daCount, out int hdaCount) {
 			state = this.state;
-			daCount = daClients;
-			hdaCount = hdaClients;
+			daCount = daClientCount;
+			hdaCount = hdaClientCount;
 			lock (events) {
 				var e = events.ToArray();
 				events.Clear();
@@ -252,6 +252,9 @@ namespace Galsanor.Core {
 						}
 					}
 				}
+			}
+			lock (latest) {
+				for (int i = 0; i < tags.Length; i++) if (HRESULTS.Succeeded(result[i].Error)) latest[tags[i]] = result[i];
 			}
 			return result;
 		}

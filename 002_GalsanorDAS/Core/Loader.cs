@@ -29,9 +29,11 @@ namespace Galsanor {
 		};
 
 		/// <summary>
-		/// Where DAS.exe is: the running program's DasDirectory setting, else beside this library.
+		/// Where DAS.exe is: the running program's DasDirectory setting (relative to the program), else
+		/// beside this library.
 		/// </summary>
-		static string dasDirectory => ConfigurationManager.AppSettings["DasDirectory"] ?? Path.GetDirectoryName(typeof(Loader).Assembly.Location);
+		static string dasDirectory => ConfigurationManager.AppSettings["DasDirectory"] is string d
+			? Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, d)) : Path.GetDirectoryName(typeof(Loader).Assembly.Location);
 
 		/// <summary>
 		/// DAS.exe.config. Mono's Save writes only the settings marked modified and drops the rest, so

@@ -33,7 +33,11 @@ namespace Galsanor.Tests {
 
 		public void Dispose() {
 			das.Server.Stop("тест");
+			Field<NotifyIcon>(form, "trayIcon").Visible = false;
 			form.Dispose();
+			// Window parts left to the finalizer would reach for the display after it is gone.
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
 		}
 
 		void tick() { Handler(form, "timerPollSrvState_Tick"); }
