@@ -231,6 +231,10 @@ namespace Galsanor.Tests {
 			run();
 			var log = Field<System.Data.DataTable>(form, "logTable");
 			Assert.Contains(log.Rows.Cast<System.Data.DataRow>(), r => (string) r["message"] == "сервер запущен по команде пользователя");
+			var grid = Field<DataGridView>(form, "logGridView");
+			grid.SelectAll();
+			Handler(form, "copyToolStripMenuItem_Click");
+			Assert.Contains("сервер запущен по команде пользователя", Clipboard.GetText());
 			Handler(form, "actionClearLog_Execute");
 			Assert.Equal(0, log.Rows.Count);
 
