@@ -155,6 +155,8 @@ namespace Galsanor.Tests {
 
 		public OpcHostTests(DasFixture das) {
 			this.das = das;
+			MeterLines.SetLines(das.Lines);
+			if (das.Server.CurrentConfigFile != Path.GetFullPath(das.ConfigFile)) das.Server.CurrentConfigFile = das.ConfigFile;
 			string bin = Path.GetDirectoryName(typeof(OpcHostTests).Assembly.Location);
 			string host = Path.GetFullPath(Path.Combine(bin, "../../../../../stubs/OpcToolkit/Host/bin/Debug/net48"));
 			Directory.CreateDirectory(dir);
@@ -165,6 +167,31 @@ namespace Galsanor.Tests {
 
 		public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
 
+		[Fact]
+		public void HostStartsTheDasWhenItIsNotRunning() {
+			string dasDir = Path.Combine(dir, "das");
+			Directory.CreateDirectory(dasDir);
+			string bin = Path.GetDirectoryName(typeof(OpcHostTests).Assembly.Location);
+			foreach (var f in Directory.GetFiles(bin).Where(f => f.EndsWith(".dll") || f.EndsWith("DAS.exe"))) File.Copy(f, Path.Combine(dasDir, Path.GetFileName(f)));
+			int port = RadiusTests.FreePort();
+			File.WriteAllText(Path.Combine(dasDir, "DAS.exe.config"), "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"DataServerPort\" value=\"" + port + "\" /></appSettings></configuration>");
+			File.WriteAllText(Path.Combine(dir, "OpcHost.exe.config"), "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"DataServerPort\" value=\""
+				+ port + "\" /><add key=\"DasDirectory\" value=\"das\" /></appSettings></configuration>");
+			using (var p = start()) {
+				p.StandardInput.WriteLine("state");
+				p.StandardInput.WriteLine("quit");
+				// The DAS it started keeps the host's output open, so the lines are read one by one.
+				Assert.Equal("CreateServerItems: 0", p.StandardOutput.ReadLine());
+				Assert.StartsWith("state OPC_STATUS_NOCONFIG", p.StandardOutput.ReadLine());
+				// Closing the channel to another process waits out Mono's close time-out first.
+				Assert.True(p.WaitForExit(120000));
+			}
+			var das = new System.ServiceModel.ChannelFactory<Galsanor.Core.IServerControl>(Loader.netTcpBinding,
+				new System.ServiceModel.EndpointAddress(Loader.GetServerUri(port.ToString(), "control"))).CreateChannel();
+			Assert.Equal(0, das.DaClientCount);
+			das.Shutdown("тест");
+		}
+
 		Process start() {
 			return Process.Start(new ProcessStartInfo("mono", "OpcHost.exe") {
 				WorkingDirectory = dir, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
@@ -172,24 +199,19 @@ namespace Galsanor.Tests {
 		}
 
 		[Fact]
-		public void HostPlaysClientCallsAndEndsOnQuitOrServerShutdown() {
+		public void HostPlaysClientCallsAndEndsWhenTheServerShutsDown() {
+			das.Server.Start("тест");
 			using (var p = start()) {
 				p.StandardInput.WriteLine("connect");
-				p.StandardInput.WriteLine("add " + "Шина M4.ПЕТ-45.ОБЩ.ИД");
+				p.StandardInput.WriteLine("add Шина M4.ПЕТ-45.ОБЩ.ИД");
 				p.StandardInput.WriteLine("read");
-				p.StandardInput.WriteLine("quit");
-				string output = p.StandardOutput.ReadToEnd();
-				Assert.True(p.WaitForExit(20000));
-				Assert.Contains("CreateServerItems: 0", output);
-				Assert.Contains("Шина M4.ПЕТ-45.ОБЩ.ИД = ПРОБА-4 (quality 192", output);
-			}
-			using (var p = start()) {
-				p.StandardInput.WriteLine("state");
 				Assert.Equal("CreateServerItems: 0", p.StandardOutput.ReadLine());
-				p.StandardOutput.ReadLine();
+				Assert.Equal("connected: 0", p.StandardOutput.ReadLine());
+				Assert.Equal("add 0: 0x00000000", p.StandardOutput.ReadLine());
+				Assert.StartsWith("Шина M4.ПЕТ-45.ОБЩ.ИД = ПРОБА-4 (quality 192", p.StandardOutput.ReadLine());
 				das.Server.Shutdown("тест");
 				Assert.True(p.WaitForExit(20000));
-				Assert.Contains("shutdown requested: тест", p.StandardOutput.ReadToEnd());
+				Assert.Equal("shutdown requested: тест", p.StandardOutput.ReadLine());
 			}
 		}
 	}
