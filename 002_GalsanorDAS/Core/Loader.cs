@@ -25,7 +25,6 @@ namespace Galsanor {
 			MaxReceivedMessageSize = int.MaxValue,
 			ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max,
 			SendTimeout = TimeSpan.FromMinutes(10),
-			CloseTimeout = TimeSpan.FromSeconds(5),
 			ReceiveTimeout = TimeSpan.FromDays(1)
 		};
 

@@ -183,7 +183,7 @@ namespace Galsanor.Tests {
 				// The DAS it started keeps the host's output open, so the lines are read one by one.
 				Assert.Equal("CreateServerItems: 0", p.StandardOutput.ReadLine());
 				Assert.StartsWith("state OPC_STATUS_NOCONFIG", p.StandardOutput.ReadLine());
-				// Closing the channel to another process waits out Mono's close time-out first.
+				// Closing the duplex channel waits out Mono's close time-out (a minute) first.
 				Assert.True(p.WaitForExit(120000));
 			}
 			var das = new System.ServiceModel.ChannelFactory<Galsanor.Core.IServerControl>(Loader.netTcpBinding,
