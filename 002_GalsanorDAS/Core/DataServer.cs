@@ -111,8 +111,6 @@ namespace Galsanor.Core {
 		public int DaClientCount => daClientCount;
 		public int HdaClientCount => hdaClientCount;
 
-		public OpcServerState State => state;
-
 		static IEnumerable<CNode> all(CNode n) {
 			yield return n;
 			if (n.Leafs != null) foreach (var l in n.Leafs) foreach (var d in all(l)) yield return d;

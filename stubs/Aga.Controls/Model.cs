@@ -69,7 +69,6 @@ namespace Aga.Controls.Tree {
 		public virtual string Text { get { return text; } set { text = value; Model?.OnStructureChanged(); } }
 		public virtual Image Image { get; set; }
 		public CheckState CheckState { get { return checkState; } set { checkState = value; Model?.OnStructureChanged(); } }
-		public bool IsChecked { get { return checkState != CheckState.Unchecked; } set { CheckState = value ? CheckState.Checked : CheckState.Unchecked; } }
 
 		/// <summary>
 		/// Setting the parent moves the node; null takes it out of the tree.
@@ -103,15 +102,9 @@ namespace Aga.Controls.Tree {
 	/// The way from the top of the model down to a node.
 	/// </summary>
 	public class TreePath {
-		public TreePath(object node) {
-			var list = new System.Collections.Generic.List<object>();
-			for (var n = node as Node; n != null; n = n.Parent) list.Insert(0, n);
-			if (list.Count == 0 && node != null) list.Add(node);
-			FullPath = list.ToArray();
-		}
+		public TreePath(object node) { LastNode = node; }
 
-		public object[] FullPath { get; }
-		public object LastNode => FullPath.Length > 0 ? FullPath[FullPath.Length - 1] : null;
+		public object LastNode { get; }
 	}
 
 	public class TreeViewAdvEventArgs : EventArgs {

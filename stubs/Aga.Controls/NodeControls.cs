@@ -24,7 +24,6 @@ namespace Aga.Controls.Tree.NodeControls {
 	public class NodeTextBox : NodeControl {
 		public Font Font { get; set; } = Control.DefaultFont;
 		public bool IncrementalSearchEnabled { get; set; }
-		public bool EditEnabled { get; set; }
 		public HorizontalAlignment TextAlign { get; set; }
 		public StringTrimming Trimming { get; set; }
 		public bool TrimMultiLine { get; set; }

@@ -26,7 +26,6 @@ namespace Aga.Controls.Tree {
 		internal Node Node => (Node) Tag;
 		public TreeNodeAdv Parent => Node.Parent == null ? null : Tree.viewNode(Node.Parent);
 		public ReadOnlyCollection<TreeNodeAdv> Children => Node.Nodes.Select(Tree.viewNode).ToList().AsReadOnly();
-		public bool IsLeaf => Node.Nodes.Count == 0;
 
 		internal int Level {
 			get { int l = 0; for (var n = Node.Parent; n != null; n = n.Parent) l++; return l; }

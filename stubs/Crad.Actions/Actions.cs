@@ -70,8 +70,6 @@ namespace Crad.Windows.Forms.Actions {
 
 		public bool CanExtend(object extendee) => extendee is ToolStripItem;
 
-		public Action GetAction(ToolStripItem target) => bound.TryGetValue(target, out Action a) ? a : null;
-
 		public void SetAction(ToolStripItem target, Action action) {
 			if (bound.TryGetValue(target, out Action old)) {
 				old.targets.Remove(target);

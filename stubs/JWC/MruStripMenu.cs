@@ -26,8 +26,6 @@ namespace JWC {
 			rebuild();
 		}
 
-		public IList<string> Files => files.AsReadOnly();
-
 		public void AddFile(string filename) {
 			files.RemoveAll(f => string.Equals(f, filename, StringComparison.OrdinalIgnoreCase));
 			files.Insert(0, filename);

@@ -55,8 +55,6 @@ namespace NSPlugin {
 
 		public CacheItem[] Items { get { lock (cache) return cache.Values.ToArray(); } }
 
-		public CacheItem Item(int handle) { lock (cache) return cache.TryGetValue(handle, out CacheItem i) ? i : null; }
-
 		public int AddItem(int AppItemHandle, string ItemId, int AccessRights, object InitValue, short quality, DateTime timestamp, int scanRate) {
 			lock (cache) {
 				if (cache.Values.Any(i => i.ItemId == ItemId && i.Handle != AppItemHandle)) return unchecked((int) 0x80004005);

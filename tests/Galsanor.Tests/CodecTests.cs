@@ -50,22 +50,21 @@ namespace Galsanor.Tests {
 		[Fact]
 		public void M4TagsDecodeByTypeAndLength() {
 			var data = new[] {
-				Galsanor4M.MakeTag("Т-1"), Galsanor4M.MakeTag(123456u), Galsanor4M.MakeTag(-5), Galsanor4M.MakeTag(2.5f),
+				Galsanor4M.MakeTag("Т-1"), Galsanor4M.MakeTag(123456u), Galsanor4M.MakeTag(2.5f),
 				Galsanor4M.MakeTag(new byte[200]), Galsanor4M.MakeTag(Galsanor4M.TAG_FLAGS, new byte[] { 1, 0 }),
 				Galsanor4M.MakeTag(Galsanor4M.TAG_ERR, new byte[] { 0x22 }), Galsanor4M.MakeTag(null)
 			}.SelectMany(t => t).ToArray();
-			var values = new object[8];
-			var used = new int[8];
-			for (int i = 0, j = 0; i < 8; j += used[i], i++) used[i] = Galsanor4M.ParseTag(data, j, out values[i]);
+			var values = new object[7];
+			var used = new int[7];
+			for (int i = 0, j = 0; i < 7; j += used[i], i++) used[i] = Galsanor4M.ParseTag(data, j, out values[i]);
 			Assert.Equal("Т-1", values[0]);
 			Assert.Equal(123456u, values[1]);
-			Assert.Equal(-5, values[2]);
-			Assert.Equal(2.5f, values[3]);
-			Assert.Equal(203, used[4]);
-			Assert.Equal(200, ((byte[]) values[4]).Length);
-			Assert.Equal(4, used[5]);
-			Assert.Equal((byte) 0x22, values[6]);
-			Assert.Null(values[7]);
+			Assert.Equal(2.5f, values[2]);
+			Assert.Equal(203, used[3]);
+			Assert.Equal(200, ((byte[]) values[3]).Length);
+			Assert.Equal(4, used[4]);
+			Assert.Equal((byte) 0x22, values[5]);
+			Assert.Null(values[6]);
 			Assert.Equal(data.Length, used.Sum());
 		}
 

@@ -56,6 +56,8 @@ namespace Galsanor.Tests {
 			return find(root);
 		}
 
+		string[] recent() => Field<ToolStripMenuItem>(form, "mruListMenuItem").DropDownItems.Cast<ToolStripItem>().Select(i => i.Text).ToArray();
+
 		void select(params AdvNode[] nodes) {
 			view.ClearSelection();
 			foreach (var n in nodes) n.TreeNodeAdv.IsSelected = true;
@@ -91,7 +93,7 @@ namespace Galsanor.Tests {
 			Assert.Equal(file, cfg.FileName);
 			Assert.False(cfg.Modified);
 			Assert.Equal(file, das.Server.CurrentConfigFile);
-			Assert.Equal(file, Field<JWC.MruStripMenu>(form, "mruStripMenu").Files[0]);
+			Assert.Equal("1 " + file, recent()[0]);
 			Assert.Equal(file, System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.None).AppSettings.Settings["MruFile1"].Value);
 
 			Call(form, "OnMruItemClick", 2, das.ConfigFile);
@@ -100,7 +102,7 @@ namespace Galsanor.Tests {
 			var failed = AnswerMessage(DialogResult.OK);
 			Call(form, "OnMruItemClick", 1, "/tmp/no-such-config.xml");
 			Assert.StartsWith("ошибка чтения файла", failed());
-			Assert.DoesNotContain("/tmp/no-such-config.xml", Field<JWC.MruStripMenu>(form, "mruStripMenu").Files);
+			Assert.DoesNotContain(recent(), r => r.EndsWith("/tmp/no-such-config.xml"));
 			File.Delete(file);
 		}
 

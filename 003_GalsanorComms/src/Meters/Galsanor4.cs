@@ -29,8 +29,8 @@ namespace Galsanor.Meters {
 	public abstract class Galsanor4M : Galsanor4 {
 		protected Galsanor4M(ChannelDef[] channels, TagDef[] tags) : base(channels, tags) { }
 
-		public const byte TAG_OCTETS = 0x04, TAG_NULL = 0x05, TAG_TEXT = 0x16, TAG_UINT = 0x41, TAG_INT = 0x42, TAG_FLOAT = 0x43,
-			TAG_ACK = 0x46, TAG_TIME = 0x47, TAG_DATE = 0x48, TAG_PNUM = 0x4A, TAG_FLAGS = 0x4B, TAG_ERR = 0x55;
+		public const byte TAG_OCTETS = 0x04, TAG_NULL = 0x05, TAG_TEXT = 0x16, TAG_UINT = 0x41, TAG_FLOAT = 0x43,
+			TAG_ACK = 0x46, TAG_PNUM = 0x4A, TAG_FLAGS = 0x4B, TAG_ERR = 0x55;
 
 		static readonly Encoding text = Encoding.GetEncoding(866);
 
@@ -49,11 +49,8 @@ namespace Galsanor.Meters {
 				case TAG_NULL: value = null; break;
 				case TAG_TEXT: value = text.GetString(v); break;
 				case TAG_UINT: { uint u = 0; foreach (var b in v) u = (u << 8) | b; value = u; break; }
-				case TAG_INT: { int s = len > 0 && v[0] >= 0x80 ? -1 : 0; foreach (var b in v) s = (s << 8) | b; value = s; break; }
-				case TAG_FLOAT: value = len == 8 ? BitConverter.ToDouble(v, 0) : (object) BitConverter.ToSingle(v, 0); break;
+				case TAG_FLOAT: value = BitConverter.ToSingle(v, 0); break;
 				case TAG_ACK: case TAG_ERR: value = v.Length > 0 ? v[0] : (byte) 0; break;
-				case TAG_TIME: value = new TimeSpan(v[0], v[1], v[2]); break;
-				case TAG_DATE: value = new DateTime(2000 + v[2], v[1], v[0]); break;
 				default: value = v; break;
 			}
 			return hdr + len;
@@ -78,11 +75,7 @@ namespace Galsanor.Meters {
 				case null: return MakeTag(TAG_NULL, new byte[0]);
 				case string s: return MakeTag(TAG_TEXT, text.GetBytes(s));
 				case uint u: return MakeTag(TAG_UINT, new[] { (byte) (u >> 24), (byte) (u >> 16), (byte) (u >> 8), (byte) u });
-				case int i: return MakeTag(TAG_INT, new[] { (byte) (i >> 24), (byte) (i >> 16), (byte) (i >> 8), (byte) i });
 				case float f: return MakeTag(TAG_FLOAT, BitConverter.GetBytes(f));
-				case double d: return MakeTag(TAG_FLOAT, BitConverter.GetBytes(d));
-				case TimeSpan t: return MakeTag(TAG_TIME, new[] { (byte) t.Hours, (byte) t.Minutes, (byte) t.Seconds });
-				case DateTime dt: return MakeTag(TAG_DATE, new[] { (byte) dt.Day, (byte) dt.Month, (byte) (dt.Year - 2000) });
 				case byte[] o: return MakeTag(TAG_OCTETS, o);
 				default: throw new ArgumentException("тип значения не поддерживается: " + value.GetType().Name);
 			}

@@ -193,7 +193,6 @@ namespace Galsanor.Meters {
 			return "T" + model.Replace("С", "S").Replace("П", "P").Replace("Т", "T").Replace("Г", "G").Replace("Е", "E").Replace("-", "_");
 		}
 
-		public override string ToString() => Caption;
 	}
 
 	public class Tag {
@@ -219,7 +218,6 @@ namespace Galsanor.Meters {
 			}
 		}
 
-		public override string ToString() => Channel.Name + "." + Address;
 	}
 
 	public class DataTag : Tag {
