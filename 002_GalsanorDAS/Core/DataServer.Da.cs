@@ -38,7 +38,10 @@ namespace Galsanor.Core {
 
 		partial void stateChanged() { eachClient(c => c.cbSetServerState(opcState)); }
 
-		partial void shuttingDown(string reason) { eachClient(c => c.cbShutdownDA(reason)); }
+		partial void shuttingDown(string reason) {
+			eachClient(c => c.cbShutdownDA(reason));
+			lock (daClients) daClients.Clear();
+		}
 
 		public void DA_RegisterClient() {
 			var c = caller;

@@ -62,7 +62,9 @@ namespace Galsanor.Core {
 		/// was current last time.
 		/// </summary>
 		public void Host(string port) {
-			var saved = Loader.getExeConfig().AppSettings.Settings["CurrentConfigFile"]?.Value;
+			var settings = Loader.getExeConfig().AppSettings.Settings;
+			if (Enum.TryParse(settings["MinLogLevel"]?.Value, out CommsLogLevel level)) minLevel = level;
+			var saved = settings["CurrentConfigFile"]?.Value;
 			if (!string.IsNullOrEmpty(saved)) {
 				try { load(saved); } catch (Exception e) { Log(CommsLogLevel.Error, Facilities.СЕРВЕР, "конфигурация", e.Message, saved); }
 			}
@@ -74,8 +76,12 @@ namespace Galsanor.Core {
 			Log(CommsLogLevel.Info, Facilities.СЕРВЕР, "сервер", "сервер данных запущен", Loader.GetServerUri(port, ""));
 		}
 
+		/// <summary>
+		/// Stops the server and tells its DA clients, as a shutdown does, before the host closes.
+		/// </summary>
 		public void CloseHost() {
 			Stop("завершение работы");
+			shuttingDown("завершение работы");
 			try { host?.Close(); } catch { host?.Abort(); }
 			host = null;
 		}
@@ -117,8 +123,8 @@ namespace Galsanor.Core {
 		}
 
 		/// <summary>
-		/// Opens every bus's line with its protocol; a line that fails to open is tried again at the
-		/// next read.
+		/// Opens every bus's line with its protocol; a line that cannot be made or fails to open is
+		/// tried again at the next read.
 		/// </summary>
 		public void Start(string reason) {
 			lock (sync) {
@@ -129,12 +135,7 @@ namespace Galsanor.Core {
 				if (state == OpcServerState.Выполнение) return;
 				items = all(config).OfType<CItem>().GroupBy(i => i.NamePath).ToDictionary(g => g.Key, g => g.First());
 				foreach (var bus in config.Leafs.OfType<CBus>()) {
-					Connection c = bus.ConnectionType == BusConnectionType.modem
-						? (Connection) new TapiModemConnection(bus.ReadTimeout, bus.ModemName, bus.PhoneNumber)
-						: new RadiusWcfConnection(bus.ReadTimeout, bus.RadiusHost, (ushort) bus.RadiusPort, bus.RadiusUser, bus.RadiusPassword, bus.RadiusAdapter, bus.RadiusLine);
-					Protocol p = bus is CBus6 ? (Protocol) new SPBusProtocol(true) : new M4Protocol(BaudRate.NONE);
-					p.connection = c;
-					var link = new BusLink { Connection = c, Protocol = p };
+					var link = new BusLink { Protocol = bus is CBus6 ? (Protocol) new SPBusProtocol(true) : new M4Protocol(BaudRate.NONE) };
 					buses[bus] = link;
 					lock (link) open(bus, link);
 				}
@@ -145,8 +146,13 @@ namespace Galsanor.Core {
 		}
 
 		bool open(CBus bus, BusLink link) {
-			if (link.Connection.State == ConnectionState.Connected) return true;
+			if (link.Connection?.State == ConnectionState.Connected) return true;
 			try {
+				if (link.Connection == null) {
+					link.Protocol.connection = link.Connection = bus.ConnectionType == BusConnectionType.modem
+						? (Connection) new TapiModemConnection(bus.ReadTimeout, bus.ModemName, bus.PhoneNumber)
+						: new RadiusWcfConnection(bus.ReadTimeout, bus.RadiusHost, (ushort) bus.RadiusPort, bus.RadiusUser, bus.RadiusPassword, bus.RadiusAdapter, bus.RadiusLine);
+				}
 				link.Connection.Open();
 				Log(CommsLogLevel.Info, Facilities.ОПРОС, bus.NamePath, "соединение установлено", link.Connection.ConnectionDetails ?? "");
 				return true;
@@ -161,7 +167,7 @@ namespace Galsanor.Core {
 				if (state != OpcServerState.Выполнение) return;
 				foreach (var kv in buses) {
 					lock (kv.Value) {
-						try { kv.Value.Connection.Close(); } catch (Exception e) { Log(CommsLogLevel.Warn, Facilities.ОПРОС, kv.Key.NamePath, e.Message); }
+						try { kv.Value.Connection?.Close(); } catch (Exception e) { Log(CommsLogLevel.Warn, Facilities.ОПРОС, kv.Key.NamePath, e.Message); }
 					}
 				}
 				buses.Clear();

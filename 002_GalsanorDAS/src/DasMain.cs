@@ -33,7 +33,14 @@ namespace Galsanor.DAS {
 		static void Main(string[] args) {
 			bool mono = Type.GetType("Mono.Runtime") != null;
 			if (System.IO.Path.GetFileName(Environment.GetCommandLineArgs()[0]) == "mono-service.exe" || (!mono && !Environment.UserInteractive)) {
-				ServiceBase.Run(new OpcService());
+				var service = new OpcService();
+				// The server's shutdown stops the service as a stop command does: mono-service stops on
+				// SIGTERM and removes its lock file.
+				DataServer.ShutdownHandler = reason => {
+					if (mono) Mono.Unix.Native.Syscall.kill(Mono.Unix.Native.Syscall.getpid(), Mono.Unix.Native.Signum.SIGTERM);
+					else service.Stop();
+				};
+				ServiceBase.Run(service);
 				return;
 			}
 			autoStarted = args.Any(a => a.StartsWith("/activator:"));

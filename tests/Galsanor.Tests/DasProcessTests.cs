@@ -62,14 +62,34 @@ namespace Galsanor.Tests {
 			}
 		}
 
+		/// <summary>
+		/// A stopped service tells its DA clients, and a shutdown from a window stops it as a service
+		/// stops, so that it starts again.
+		/// </summary>
 		[Fact]
-		public void ServiceRunsTheServerAloneUntilStopped() {
-			string lockFile = Path.Combine(dir, "das.lock");
-			start("mono-service", "-l:" + lockFile + " -d:" + dir + " DAS.exe").WaitForExit(10000);
+		public void ServiceRunsTheServerAloneTellsItsClientsWhenStoppedAndStopsOnShutdown() {
+			string lockFile = Path.Combine(dir, "das.lock"), service = "-l:" + lockFile + " -d:" + dir + " DAS.exe";
+			start("mono-service", service).WaitForExit(10000);
 			waitFor(true);
 			Assert.Equal(0, client().DaClientCount);
-			start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit(5000);
+			string bin = Path.GetDirectoryName(typeof(DasProcessTests).Assembly.Location);
+			foreach (var f in Directory.GetFiles(Path.GetFullPath(Path.Combine(bin, "../../../../../stubs/OpcToolkit/Host/bin/Debug/net48")))) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)), true);
+			File.WriteAllText(Path.Combine(dir, "OpcHost.exe.config"), "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"DataServerPort\" value=\""
+				+ port + "\" /><add key=\"DasDirectory\" value=\".\" /></appSettings></configuration>");
+			using (var host = Process.Start(new ProcessStartInfo("mono", "OpcHost.exe") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true })) {
+				Assert.Equal("CreateServerItems: 0", host.StandardOutput.ReadLine());
+				start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit(5000);
+				Assert.Equal("shutdown requested: завершение работы", host.StandardOutput.ReadLine());
+				Assert.True(host.WaitForExit(20000));
+			}
 			waitFor(false);
+
+			start("mono-service", service).WaitForExit(10000);
+			waitFor(true);
+			client().Shutdown("тест");
+			waitFor(false);
+			for (int i = 0; i < 50 && File.Exists(lockFile); i++) Thread.Sleep(100);
+			Assert.False(File.Exists(lockFile));
 		}
 	}
 }

@@ -18,7 +18,8 @@ namespace Galsanor.Tests {
 	public sealed class DasFixture : IDisposable {
 		public readonly Pty Pty4 = new Pty(), Pty6 = new Pty();
 		public readonly MeterSimulator Sim4, Sim6;
-		readonly Radius.RadiusServer radius;
+		Radius.RadiusServer radius;
+		public readonly int RadiusPort;
 		public readonly IServerControl Server;
 		public readonly string ConfigFile = Path.Combine(Path.GetTempPath(), "das-tests-" + Guid.NewGuid().ToString("N") + ".xml");
 		public string Lines => "DAS M4=" + Pty4.Near;
@@ -39,8 +40,9 @@ namespace Galsanor.Tests {
 			Pty6.Device.Close();
 			Sim4 = new MeterSimulator(new TPET_45(), 4, Pty4.Far);
 			Sim6 = new MeterSimulator(new TGET_60(), 6, Pty6.Far);
-			int radiusPort = RadiusTests.FreePort(), port = RadiusTests.FreePort();
-			radius = new Radius.RadiusServer(radiusPort, "das:pw", "RS6:1=" + Pty6.Near, TimeSpan.FromHours(1));
+			int port = RadiusTests.FreePort();
+			RadiusPort = RadiusTests.FreePort();
+			RemoteBusServer(true);
 			DataServer.ShutdownHandler = reason => { };
 			// The window finds the server at the port of DAS.exe.config.
 			var exe = Loader.getExeConfig();
@@ -50,7 +52,15 @@ namespace Galsanor.Tests {
 			DataServer.Instance.Host(null);
 			this.port = port.ToString();
 			Server = Connect();
-			BuildConfig(radiusPort).Save(ConfigFile);
+			BuildConfig(RadiusPort).Save(ConfigFile);
+		}
+
+		/// <summary>
+		/// The remote bus server goes away, or comes back on its port.
+		/// </summary>
+		public void RemoteBusServer(bool up) {
+			radius?.Dispose();
+			radius = up ? new Radius.RadiusServer(RadiusPort, "das:pw", "RS6:1=" + Pty6.Near, TimeSpan.FromHours(1)) : null;
 		}
 
 		/// <summary>
@@ -87,7 +97,7 @@ namespace Galsanor.Tests {
 
 		public void Dispose() {
 			DataServer.Instance.CloseHost();
-			radius.Dispose();
+			radius?.Dispose();
 			Sim4.Dispose();
 			Sim6.Dispose();
 			Pty4.Dispose();
@@ -223,15 +233,63 @@ namespace Galsanor.Tests {
 		}
 
 		[Fact]
-		public void TraceLevelDecidesWhetherPollingEventsArrive() {
+		public void ABusWhoseLineCannotBeMadeIsLoggedAndTheOthersRun() {
+			var cfg = DasFixture.BuildConfig(das.RadiusPort);
+			((CBus) cfg.Leafs[0]).ModemName = "";
+			string file = Path.GetTempFileName();
+			cfg.Save(file);
+			srv.CurrentConfigFile = file;
+			var events = running();
+			Assert.Contains(events, e => e.Entity == "Шина M4" && e.Message.StartsWith("соединение не установлено") && e.Class == CommsLogLevel.Error);
+			srv.UI_ReadDA(new[] { T4, T6 }, out _, out _, out OPCQuality[] q, out _, out _, out _);
+			Assert.Equal(new[] { OPCQuality.BAD_COMM_FAILURE, OPCQuality.GOOD }, q);
+			srv.Stop("тест");
+			File.Delete(file);
+		}
+
+		[Fact]
+		public void ALostRemoteBusGivesBadQualityAtOnceAndIsOpenedAgainLater() {
 			running();
-			srv.SetMinLogLevel(CommsLogLevel.Trace);
-			srv.UI_GetServerState(out _, out _, out _);
-			srv.UI_ReadDA(new[] { T6 }, out _, out _, out _, out _, out _, out _);
-			Assert.Contains(srv.UI_GetServerState(out _, out _, out _), e => e.Class == CommsLogLevel.Trace && e.Message == "опрос 1 тегов");
-			srv.SetMinLogLevel(CommsLogLevel.Debug);
-			srv.UI_ReadDA(new[] { T6 }, out _, out _, out _, out _, out _, out _);
-			Assert.DoesNotContain(srv.UI_GetServerState(out _, out _, out _), e => e.Class == CommsLogLevel.Trace);
+			try {
+				das.RemoteBusServer(false);
+				var watch = System.Diagnostics.Stopwatch.StartNew();
+				srv.UI_ReadDA(new[] { T6 }, out _, out _, out OPCQuality[] q, out _, out _, out _);
+				Assert.Equal(OPCQuality.BAD_COMM_FAILURE, q[0]);
+				Assert.InRange(watch.ElapsedMilliseconds, 0, 5000);
+				srv.UI_ReadDA(new[] { T6 }, out _, out _, out q, out _, out _, out _);
+				Assert.Equal(OPCQuality.BAD_COMM_FAILURE, q[0]);
+			} finally {
+				das.RemoteBusServer(true);
+			}
+			srv.UI_ReadDA(new[] { T6 }, out _, out _, out OPCQuality[] again, out _, out _, out _);
+			Assert.Equal(OPCQuality.GOOD, again[0]);
+		}
+
+		/// <summary>
+		/// The level saved by the window is the one a server takes when it starts.
+		/// </summary>
+		[Fact]
+		public void TraceLevelDecidesWhetherPollingEventsArrive() {
+			srv.Stop("тест");
+			var exe = Loader.getExeConfig();
+			exe.AppSettings.Settings.Remove("MinLogLevel");
+			exe.AppSettings.Settings.Add("MinLogLevel", "Trace");
+			exe.Save();
+			var server = new DataServer();
+			try {
+				server.Host(RadiusTests.FreePort().ToString());
+				server.Start("тест");
+				server.UI_GetServerState(out _, out _, out _);
+				server.Read(new[] { T6 });
+				Assert.Contains(server.UI_GetServerState(out _, out _, out _), e => e.Class == CommsLogLevel.Trace && e.Message == "опрос 1 тегов");
+				server.SetMinLogLevel(CommsLogLevel.Debug);
+				server.Read(new[] { T6 });
+				Assert.DoesNotContain(server.UI_GetServerState(out _, out _, out _), e => e.Class == CommsLogLevel.Trace);
+			} finally {
+				server.CloseHost();
+				exe.AppSettings.Settings["MinLogLevel"].Value = "Debug";
+				exe.Save();
+			}
 		}
 	}
 

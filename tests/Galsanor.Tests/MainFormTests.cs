@@ -110,6 +110,10 @@ namespace Galsanor.Tests {
 		public void TreeEditsAddBranchDeleteCloneAndProperties() {
 			var bus = node("Шина M4");
 			select(bus);
+			var grid = Field<PropertyGrid>(form, "propertyGrid").SelectedGridItem;
+			while (grid.Parent != null) grid = grid.Parent;
+			var modem = grid.GridItems.Cast<GridItem>().Single(c => c.Label == "Модем");
+			Assert.Equal(new[] { "Имя модема", "Номер телефона" }, modem.GridItems.Cast<GridItem>().Select(i => i.Label));
 			Answer("AddBranchForm", f => {
 				var model = Field<TreeModel>(f, "treeModel");
 				var tep = model.Nodes[0].Nodes.Cast<AdvNode>().Single(n => n.CfgNode.Key == "ТЕП-40");
@@ -274,6 +278,8 @@ namespace Galsanor.Tests {
 			Answer("AboutBox", f => { product = All(f).First(c => c is Label).Text; f.DialogResult = DialogResult.OK; });
 			Handler(form, "helpAboutAction_Execute");
 			Assert.Equal(Application.ProductName, product);
+			// The window's own program shows its version as it is set, with no source revision.
+			Assert.Equal("1.0.0", System.Reflection.CustomAttributeExtensions.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>(typeof(MainForm).Assembly).InformationalVersion);
 		}
 
 		[Fact]
@@ -302,10 +308,9 @@ namespace Galsanor.Tests {
 				Assert.DoesNotContain("FAIL", titles);
 
 				var combo = Field<ToolStripComboBox>(monitor, "filterComboBox");
-				Handler(monitor, "comboBox1_DropDown");
+				Call(combo, "OnDropDown", EventArgs.Empty);
 				Assert.Equal(3, combo.Items.Count);
-				combo.Text = combo.Items[1].ToString();
-				Handler(monitor, "comboBox1_SelectedIndexChanged");
+				combo.SelectedIndex = 1;
 				Assert.True(table.DefaultView.Count < table.Rows.Count);
 				Assert.All(table.DefaultView.Cast<System.Data.DataRowView>(), r => Assert.Equal(combo.Text, r["address"]));
 			} finally {

@@ -28,7 +28,7 @@ namespace Galsanor.Config {
 		public BusConnectionType ConnectionType { get { return connectionType; } set { connectionType = value; changed(); } }
 		[Category("Связь"), DisplayName("Таймаут ответа, мс")]
 		public int ReadTimeout { get { return readTimeout; } set { readTimeout = value; changed(); } }
-		[Category("Модем"), DisplayName("Модем")]
+		[Category("Модем"), DisplayName("Имя модема")]
 		public string ModemName { get { return modemName; } set { modemName = value; changed(); } }
 		[Category("Модем"), DisplayName("Номер телефона")]
 		public string PhoneNumber { get { return phoneNumber; } set { phoneNumber = value; changed(); } }

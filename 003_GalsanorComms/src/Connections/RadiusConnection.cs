@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 using Galsanor.Comms.Radius;
 using Galsanor.Comms.Win;
 
@@ -53,7 +54,14 @@ namespace Galsanor.Comms.Connections {
 
 		protected override void InternalOpen(out string connectionDetails) {
 			session = getSession();
-			session.Open();
+			try {
+				session.Open();
+			} catch (Exception e) when ((e as ECommException)?.Severity != ExcSeverity.Fatal) {
+				// A server that was not reached is tried anew at the next open; a refused login stays
+				// with its session.
+				InternalClose();
+				throw;
+			}
 			lock (session.connections) session.connections[BusId] = this;
 			try {
 				timeslotEvent.Reset();
@@ -104,10 +112,22 @@ namespace Galsanor.Comms.Connections {
 			}
 		}
 
+		/// <summary>
+		/// A send the server does not take within the read time-out means the server is lost: the
+		/// connection closes, so that the next open starts a new session.
+		/// </summary>
 		protected override void InternalWrite(byte[] buf, int Start, int nBytes) {
 			var data = new byte[nBytes];
 			Array.Copy(buf, Start, data, 0, nBytes);
-			check(session?.Send(BusId, data), "ошибка передачи в шину " + BusId);
+			var s = session;
+			var send = Task.Factory.StartNew(() => s?.Send(BusId, data), TaskCreationOptions.LongRunning);
+			try {
+				if (!send.Wait(ReadTimeout)) throw new TimeoutException("сервер не отвечает");
+			} catch (Exception e) {
+				Close();
+				throw new ECommException(ExcSeverity.Error, CommError.SystemError, "нет связи с сервером шин: " + (e.InnerException ?? e).Message);
+			}
+			check(send.Result, "ошибка передачи в шину " + BusId);
 		}
 
 		protected override void InternalPurgeComms(PurgeFlags what) {

@@ -108,6 +108,8 @@ namespace Galsanor.Comms.Win
             this.filterComboBox.Name = "filterComboBox";
             this.filterComboBox.Size = new System.Drawing.Size(121, 25);
             this.filterComboBox.ToolTipText = "Фильтр";
+            this.filterComboBox.DropDown += new System.EventHandler(this.comboBox1_DropDown);
+            this.filterComboBox.SelectedIndexChanged += new System.EventHandler(this.comboBox1_SelectedIndexChanged);
             // 
             // dgv
             // 
