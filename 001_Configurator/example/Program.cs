@@ -43,7 +43,6 @@ namespace ConfiguratorExample {
 
 				string file = Path.Combine(Path.GetTempPath(), "configurator-example.xml");
 				var all = groups.SelectMany(g => g).ToArray();
-				var flat = api.GetDataTagsFromMeter(cd.meter);
 				var saved = all.SelectMany(t => t is DataTag6Container c ? c.tags : new[] { (DataTag) t }).ToArray();
 				api.SaveFile(cd.meter, saved.Select(t => Convert.ToString(tags.First(x => x.Channel.Name == t.Channel.Name && x.Address == t.Address).Value)).ToArray(),
 					saved.Select(t => t.Oper).ToArray(), saved.Select(t => t.EU).ToArray(), saved, file, "example", cd.SerialNumber, cd.Id);

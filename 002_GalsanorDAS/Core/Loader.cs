@@ -15,9 +15,9 @@ namespace Galsanor {
 	/// </summary>
 	public static class Loader {
 		/// <summary>
-		/// Who starts the DAS: the OPC bindings (the plug-in), the window, the service.
+		/// Who starts the DAS: the OPC bindings (the plug-in).
 		/// </summary>
-		public enum ActivatorType { Bindings, UI, Service }
+		public enum ActivatorType { Bindings }
 
 		public const string DEFAULT_PORT = "8733";
 
@@ -29,11 +29,9 @@ namespace Galsanor {
 		};
 
 		/// <summary>
-		/// Where DAS.exe is: the running program's DasDirectory setting (relative to the program), else
-		/// beside this library.
+		/// Where DAS.exe is: beside this library.
 		/// </summary>
-		static string dasDirectory => ConfigurationManager.AppSettings["DasDirectory"] is string d
-			? Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, d)) : Path.GetDirectoryName(typeof(Loader).Assembly.Location);
+		static string dasDirectory => Path.GetDirectoryName(typeof(Loader).Assembly.Location);
 
 		/// <summary>
 		/// DAS.exe.config. Mono's Save writes only the settings marked modified and drops the rest, so
@@ -64,7 +62,10 @@ namespace Galsanor {
 			}
 		}
 
-		static bool answers(int port) {
+		/// <summary>
+		/// Whether the data server answers on its port.
+		/// </summary>
+		public static bool ServerAnswers(int port) {
 			try {
 				using (var c = new TcpClient()) {
 					c.Connect("localhost", port);
@@ -81,14 +82,14 @@ namespace Galsanor {
 		/// </summary>
 		public static void StartDAS(ActivatorType activator) {
 			int port = int.Parse(Port);
-			if (answers(port)) return;
+			if (ServerAnswers(port)) return;
 			string exe = Path.Combine(dasDirectory, "DAS.exe");
 			bool mono = Type.GetType("Mono.Runtime") != null;
 			Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + "/activator:" + activator) {
 				UseShellExecute = false, WorkingDirectory = dasDirectory
 			});
-			for (int i = 0; i < 600 && !answers(port); i++) Thread.Sleep(100);
-			if (!answers(port)) throw new TimeoutException("сервер данных не запустился");
+			for (int i = 0; i < 600 && !ServerAnswers(port); i++) Thread.Sleep(100);
+			if (!ServerAnswers(port)) throw new TimeoutException("сервер данных не запустился");
 		}
 	}
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Net.Sockets;
 using System.ServiceProcess;
 using System.Threading;
 using System.Windows.Forms;
@@ -51,21 +50,12 @@ namespace Galsanor.DAS {
 					return;
 				}
 			}
-			if (!serverAnswers()) Run();
+			if (!Loader.ServerAnswers(int.Parse(Loader.Port))) Run();
 			Application.EnableVisualStyles();
 			var form = new MainForm();
 			DataServer.ShutdownHandler = reason => form.BeginInvoke(new Action(Application.Exit));
 			Application.Run(form);
 			Stop();
-		}
-
-		static bool serverAnswers() {
-			try {
-				using (var c = new TcpClient()) c.Connect("localhost", int.Parse(Loader.Port));
-				return true;
-			} catch (SocketException) {
-				return false;
-			}
 		}
 
 		/// <summary>

@@ -50,7 +50,6 @@ namespace NSPlugin {
 		readonly Dictionary<int, CacheItem> cache = new Dictionary<int, CacheItem>();
 
 		public OpcServerState ServerState { get; private set; } = OpcServerState.OPC_STATUS_NOCONFIG;
-		public string ShutdownReason { get; private set; }
 		public event Action<string> ShutdownRequested;
 
 		public CacheItem[] Items { get { lock (cache) return cache.Values.ToArray(); } }
@@ -98,7 +97,6 @@ namespace NSPlugin {
 		public void SetServerState(OpcServerState state) { ServerState = state; }
 
 		public void ShutDownRequest(string reason) {
-			ShutdownReason = reason;
 			ShutdownRequested?.Invoke(reason);
 		}
 	}

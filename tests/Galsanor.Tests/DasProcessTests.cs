@@ -73,9 +73,9 @@ namespace Galsanor.Tests {
 			waitFor(true);
 			Assert.Equal(0, client().DaClientCount);
 			string bin = Path.GetDirectoryName(typeof(DasProcessTests).Assembly.Location);
-			foreach (var f in Directory.GetFiles(Path.GetFullPath(Path.Combine(bin, "../../../../../stubs/OpcToolkit/Host/bin/Debug/net48")))) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)), true);
+			File.Copy(Path.Combine(bin, "../../../../../stubs/OpcToolkit/Host/bin/Debug/net48/OpcHost.exe"), Path.Combine(dir, "OpcHost.exe"));
 			File.WriteAllText(Path.Combine(dir, "OpcHost.exe.config"), "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"DataServerPort\" value=\""
-				+ port + "\" /><add key=\"DasDirectory\" value=\".\" /></appSettings></configuration>");
+				+ port + "\" /></appSettings></configuration>");
 			using (var host = Process.Start(new ProcessStartInfo("mono", "OpcHost.exe") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true })) {
 				Assert.Equal("CreateServerItems: 0", host.StandardOutput.ReadLine());
 				start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit(5000);

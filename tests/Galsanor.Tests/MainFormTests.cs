@@ -214,10 +214,9 @@ namespace Galsanor.Tests {
 			select(archive);
 			var now = DateTime.Now;
 			Answer("TimeEntryForm", f => {
-				var te = (TimeEntryForm) f;
-				te.Start = now.AddHours(-3);
-				te.End = now;
-				te.NumValues = 0;
+				var bounds = All(f).OfType<DateTimePicker>().ToArray();
+				bounds[0].Value = now.AddHours(-3);
+				bounds[1].Value = now;
 				f.DialogResult = DialogResult.OK;
 			});
 			Handler(form, "actionRead_Execute");

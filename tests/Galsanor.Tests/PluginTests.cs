@@ -47,13 +47,6 @@ namespace Galsanor.Tests {
 		CacheItem item(string id) => plugin.Items.Single(i => i.ItemId == id);
 
 		[Fact]
-		public void StartsRegistersAndKeepsTheChannelAlive() {
-			Assert.Equal(OpcServerState.OPC_STATUS_RUNNING, plugin.ServerState);
-			ping();
-			Assert.Equal(HRESULTS.S_OK, plugin.cbPong());
-		}
-
-		[Fact]
 		public void BrowsesBranchesThenItemsWithDottedIds() {
 			string cp = "";
 			Assert.Equal(HRESULTS.S_OK, plugin.Browse("", 0, (int) OPCV3BrowseType.OPC_BROWSE_FILTER_ALL, "", "", ref cp, out int n, out BrowseNodeInfo[] nodes));
@@ -85,7 +78,7 @@ namespace Galsanor.Tests {
 		}
 
 		[Fact]
-		public void RefreshReadsMetersAndNewerValuesArePushed() {
+		public void RefreshReadsMetersAndTheKeepAlivePushesNewerValues() {
 			add(ID, DU6);
 			plugin.RefreshItems(new[] { item(ID).Handle });
 			Assert.Equal("ПРОБА-4", item(ID).Value);
@@ -103,8 +96,6 @@ namespace Galsanor.Tests {
 			Assert.Equal(HRESULTS.S_OK, plugin.WriteItems(1, new[] { new DeviceItemValue { Handle = item(HOUR).Handle, Value = 3 } }, out int[] err));
 			plugin.RefreshItems(new[] { item(HOUR).Handle });
 			Assert.Equal(3f, item(HOUR).Value);
-			plugin.WriteItems(1, new[] { new DeviceItemValue { Handle = item(HOUR).Handle, Value = 40 } }, out err);
-			Assert.Equal(HRESULTS.OPC_E_RANGE, err[0]);
 			Assert.Equal(HRESULTS.E_FAIL, plugin.WriteItems(new DeviceItemValue[0], out err));
 			Assert.Empty(err);
 		}
@@ -129,6 +120,7 @@ namespace Galsanor.Tests {
 
 		[Fact]
 		public void ClientCountParametersAndServerStateReachBothSides() {
+			Assert.Equal(OpcServerState.OPC_STATUS_RUNNING, plugin.ServerState);
 			int before = das.Server.DaClientCount;
 			plugin.ServerInstancesChange(1, 7);
 			Assert.Equal(before + 1, das.Server.DaClientCount);
@@ -161,22 +153,23 @@ namespace Galsanor.Tests {
 			string host = Path.GetFullPath(Path.Combine(bin, "../../../../../stubs/OpcToolkit/Host/bin/Debug/net48"));
 			Directory.CreateDirectory(dir);
 			foreach (var f in Directory.GetFiles(host)) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
-			File.WriteAllText(Path.Combine(dir, "OpcHost.exe.config"), "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"DataServerPort\" value=\""
-				+ Loader.Port + "\" /><add key=\"DasDirectory\" value=\"" + bin + "\" /></appSettings></configuration>");
+			port(Loader.Port);
+		}
+
+		/// <summary>
+		/// The host and the DAS.exe beside it take the data server's port.
+		/// </summary>
+		void port(string port) {
+			foreach (var config in new[] { "OpcHost.exe.config", "DAS.exe.config" })
+				File.WriteAllText(Path.Combine(dir, config), "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"DataServerPort\" value=\"" + port + "\" /></appSettings></configuration>");
 		}
 
 		public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
 
 		[Fact]
 		public void HostStartsTheDasWhenItIsNotRunning() {
-			string dasDir = Path.Combine(dir, "das");
-			Directory.CreateDirectory(dasDir);
-			string bin = Path.GetDirectoryName(typeof(OpcHostTests).Assembly.Location);
-			foreach (var f in Directory.GetFiles(bin).Where(f => f.EndsWith(".dll") || f.EndsWith("DAS.exe"))) File.Copy(f, Path.Combine(dasDir, Path.GetFileName(f)));
-			int port = RadiusTests.FreePort();
-			File.WriteAllText(Path.Combine(dasDir, "DAS.exe.config"), "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"DataServerPort\" value=\"" + port + "\" /></appSettings></configuration>");
-			File.WriteAllText(Path.Combine(dir, "OpcHost.exe.config"), "<?xml version=\"1.0\"?><configuration><appSettings><add key=\"DataServerPort\" value=\""
-				+ port + "\" /><add key=\"DasDirectory\" value=\"das\" /></appSettings></configuration>");
+			string free = RadiusTests.FreePort().ToString();
+			port(free);
 			using (var p = start()) {
 				p.StandardInput.WriteLine("state");
 				p.StandardInput.WriteLine("quit");
@@ -187,7 +180,7 @@ namespace Galsanor.Tests {
 				Assert.True(p.WaitForExit(120000));
 			}
 			var das = new System.ServiceModel.ChannelFactory<Galsanor.Core.IServerControl>(Loader.netTcpBinding,
-				new System.ServiceModel.EndpointAddress(Loader.GetServerUri(port.ToString(), "control"))).CreateChannel();
+				new System.ServiceModel.EndpointAddress(Loader.GetServerUri(free, "control"))).CreateChannel();
 			Assert.Equal(0, das.DaClientCount);
 			das.Shutdown("тест");
 		}

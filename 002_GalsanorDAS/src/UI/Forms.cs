@@ -95,10 +95,10 @@ namespace Galsanor.DAS.UI {
 			includeBounds = add(new CheckBox { Text = "включая границы", Checked = true }, 10, 100, 200);
 		}
 
-		public DateTime Start { get { return start.Checked ? start.Value : DateTime.MinValue; } set { start.Checked = value != DateTime.MinValue; if (start.Checked) start.Value = value; } }
-		public DateTime End { get { return end.Checked ? end.Value : DateTime.MinValue; } set { end.Checked = value != DateTime.MinValue; if (end.Checked) end.Value = value; } }
-		public int NumValues { get { return (int) numValues.Value; } set { numValues.Value = value; } }
-		public bool IncludeBounds { get { return includeBounds.Checked; } set { includeBounds.Checked = value; } }
+		public DateTime Start => start.Checked ? start.Value : DateTime.MinValue;
+		public DateTime End => end.Checked ? end.Value : DateTime.MinValue;
+		public int NumValues => (int) numValues.Value;
+		public bool IncludeBounds => includeBounds.Checked;
 	}
 
 	/// <summary>
