@@ -60,6 +60,9 @@ namespace Galsanor.DAS
             if (!Loader.ServerAnswers(int.Parse(Loader.Port))) Run();
             Application.EnableVisualStyles();
             var form = new MainForm();
+            // Started into the tray, the form leaves the taskbar before its handle exists: under Mono,
+            // leaving it in MainForm_Load re-creates the handle being mapped and the loop never runs.
+            if (autoStarted) form.ShowInTaskbar = false;
             DataServer.ShutdownHandler = reason => form.BeginInvoke(new Action(Application.Exit));
             Application.Run(form);
             Stop();

@@ -51,9 +51,14 @@ namespace Galsanor.Tests {
 			return Process.Start(new ProcessStartInfo(program, args) { WorkingDirectory = dir, UseShellExecute = false });
 		}
 
-		[Fact]
-		public void WindowStartsTheServerAndEndsWithItsShutdown() {
-			using (var das = start("mono", "DAS.exe")) {
+		/// <summary>
+		/// Started by hand, and as the plug-in starts it (into the tray).
+		/// </summary>
+		[Theory]
+		[InlineData("DAS.exe")]
+		[InlineData("DAS.exe /activator:Bindings")]
+		public void WindowStartsTheServerAndEndsWithItsShutdown(string args) {
+			using (var das = start("mono", args)) {
 				waitFor(true);
 				client().UI_GetServerState(out OpcServerState state, out _, out _);
 				Assert.Equal(OpcServerState.НетКонфигурации, state);
