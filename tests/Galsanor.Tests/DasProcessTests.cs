@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
 using Galsanor.Core;
@@ -29,18 +28,9 @@ namespace Galsanor.Tests {
 			try { Directory.Delete(dir, true); } catch { }
 		}
 
-		bool answers() {
-			try {
-				using (var c = new TcpClient()) c.Connect("localhost", port);
-				return true;
-			} catch (SocketException) {
-				return false;
-			}
-		}
-
 		void waitFor(bool up) {
-			for (int i = 0; i < 300 && answers() != up; i++) Thread.Sleep(100);
-			Assert.Equal(up, answers());
+			for (int i = 0; i < 300 && Loader.ServerAnswers(port) != up; i++) Thread.Sleep(100);
+			Assert.Equal(up, Loader.ServerAnswers(port));
 		}
 
 		IServerControl client() {
