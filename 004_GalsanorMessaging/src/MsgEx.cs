@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
@@ -156,12 +157,12 @@ namespace Galsanor.Messaging {
 					Message msg;
 
 					do { // hdr.mgk not found in buffer
-						if (bytesInBuf == 0) { // нет дальнейших данных для поиска
-							int bytesRead = stream.Read(buf, 0, buf.Length);
+						if (bytesInBuf < FrameHeader.FRAME_MARKER.Length) { // мало данных для поиска маркера - дочитать
+							int bytesRead = stream.Read(buf, bytesInBuf, buf.Length - bytesInBuf);
 							if (bytesRead == 0) {
 								return; // do not throw exception, it just closed
 							}
-							bytesInBuf = bytesRead;
+							bytesInBuf += bytesRead;
 						}
 
 						idx = Search(buf, bytesInBuf, FrameHeader.FRAME_MARKER);
@@ -169,8 +170,10 @@ namespace Galsanor.Messaging {
 							Array.Copy(buf, idx, buf, 0, bytesInBuf - idx); // shift to left what found
 							bytesInBuf -= idx;
 							idx = 0;
-						} else { // маркер не найден - отбросить мусор и читать дальше
-							bytesInBuf = 0;
+						} else { // маркер не найден - отбросить мусор, кроме хвоста, где может начинаться маркер, и читать дальше
+							int tail = Math.Min(bytesInBuf, FrameHeader.FRAME_MARKER.Length - 1);
+							Array.Copy(buf, bytesInBuf - tail, buf, 0, tail);
+							bytesInBuf = tail;
 						}
 					} while (idx < 0);
 					// at this point, hdr.mgk is at the beginning of buffer for sure
@@ -275,15 +278,17 @@ namespace Galsanor.Messaging {
 			return frameBuf;
 		}
 
-		private void sendMessage(Message m) {
+		private bool sendMessage(Message m) {
 			byte[] buf = MessageToFrame(m);
 			lock (stream) {
 				try { stream.Write(buf, 0, buf.Length); }
 				catch (Exception) {
 					Stop(); // остановить чтение с разорванного канала
 					OnChannelFailure?.Invoke(this);
+					return false;
 				}
 			}
+			return true;
 		}
 
 		/// <summary>
@@ -322,7 +327,9 @@ namespace Galsanor.Messaging {
 			}
 
 			try {
-				sendMessage(req);
+				if (!sendMessage(req)) {
+					throw new IOException("канал разорван, запрос не отправлен");
+				}
 				if (slot.evnt.WaitOne(reqTimeout.HasValue ? reqTimeout.Value : -1)) {
 					return slot.respMsg;
 				}
@@ -332,12 +339,26 @@ namespace Galsanor.Messaging {
 				lock (responseWaitDict) {
 					responseWaitDict.Remove(req.Id);
 				}
+				slot.evnt.Close();
 			}
 		}
 	} // class MessageExchanger
 
 	public class BinaryFormatterSerializer : ISerializer {
-		private readonly BinaryFormatter _formatter = new BinaryFormatter();
+		private readonly BinaryFormatter _formatter = new BinaryFormatter { Binder = new MessageBinder() };
+
+		/// <summary>
+		/// принимаются только типы сообщений: прочие типы из сети не восстанавливаются
+		/// </summary>
+		private class MessageBinder : SerializationBinder {
+			public override Type BindToType(string assemblyName, string typeName) {
+				Type t = Type.GetType(typeName + ", " + assemblyName);
+				if (t == null || !typeof(Message).IsAssignableFrom(t)) {
+					throw new SerializationException("недопустимый тип в сообщении: " + typeName);
+				}
+				return t;
+			}
+		}
 
 		public byte[] Serialize(Message m) {
 			if (m == null)

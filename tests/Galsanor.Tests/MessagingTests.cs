@@ -10,6 +10,11 @@ namespace Galsanor.Tests {
 	[Serializable] public class PingRequest : Request { public int N; }
 	[Serializable] public class PongResponse : Response { public int N; }
 	[Serializable] public class NoteCallback : Callback { public string Text; }
+	[Serializable] public class Parcel {
+		public static bool Restored;
+		[System.Runtime.Serialization.OnDeserialized] void restored(System.Runtime.Serialization.StreamingContext c) { Restored = true; }
+	}
+	[Serializable] public class ParcelCallback : Callback { public object Load = new Parcel(); }
 
 	public class MessagingTests : IDisposable {
 		readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
@@ -95,6 +100,14 @@ namespace Galsanor.Tests {
 			s.Write(split, 30, split.Length - 30);
 			Assert.True(got.TryTake(out string t3, 5000));
 			Assert.Equal("split", t3);
+
+			// A read that ends inside the next frame's marker.
+			byte[] cut = Frame(new NoteCallback { Text = "cut marker" });
+			s.Write(new byte[] { 7, 7, cut[0], cut[1] }, 0, 4);
+			Thread.Sleep(100);
+			s.Write(cut, 2, cut.Length - 2);
+			Assert.True(got.TryTake(out string t4, 5000));
+			Assert.Equal("cut marker", t4);
 			rx.Stop();
 		}
 
@@ -106,6 +119,28 @@ namespace Galsanor.Tests {
 			rx.Start();
 			near.Close();
 			Assert.True(failed.WaitOne(5000));
+		}
+
+		[Fact]
+		public void OnlyMessageTypesAreRestoredFromAFrame() {
+			var ended = new ManualResetEvent(false);
+			var rx = Exchanger("rx", far.GetStream());
+			rx.OnCallback = (mx, cb) => ended.Set();
+			rx.OnChannelFailure = mx => ended.Set();
+			rx.Start();
+			byte[] frame = Frame(new ParcelCallback());
+			near.GetStream().Write(frame, 0, frame.Length);
+			Assert.True(ended.WaitOne(5000));
+			Assert.False(Parcel.Restored);
+		}
+
+		[Fact]
+		public void RequestOnABrokenChannelFailsInsteadOfWaiting() {
+			var broken = new MemoryStream();
+			broken.Close();
+			var request = System.Threading.Tasks.Task.Run(() => Exchanger("client", broken).Request(new PingRequest()));
+			var ex = Assert.ThrowsAny<AggregateException>(() => request.Wait(5000));
+			Assert.IsType<IOException>(ex.InnerException);
 		}
 
 		[Fact]
