@@ -45,7 +45,7 @@ namespace Galsanor.Tests {
 			using (var c = dial("Line 4M")) {
 				var cd = attach(c, new TPET_45());
 				Assert.Equal("ПРОБА-4", cd.Id);
-				Assert.Equal("", cd.SerialNumber);
+				Assert.Equal("12345", cd.SerialNumber);
 				Assert.False(cd.IsProtected);
 				Assert.IsType<M4Protocol>(cd.protocol);
 			}
@@ -77,6 +77,9 @@ namespace Galsanor.Tests {
 			Assert.Equal(15, rows.Length);
 			Assert.Equal(new object[] { "т1", "030", "", "мм", "диаметр трубы", 12, "", true }, rows[12].rowValues(12));
 			Assert.Equal("сведения о базе данных", rows[5].rowValues(5)[4]);
+			// A channel named by a digit: only the channel name that starts the address is cut off.
+			var digit = new DataTag(new DataTagDef6(new ChannelDef("", 1, 2, "трубопровод", "трубопровод"), 101, "Т", "температура", "°C", TagKind.Current), 1);
+			Assert.Equal("101", new DataRow6(m, digit).rowValues(0)[1]);
 
 			var rows4 = api.GetTableRowsArray(new TPET_45()).ToArray();
 			Assert.Equal(("ОБЩ", "ИД"), rows4[0].GetChannelAndName());

@@ -81,7 +81,7 @@ namespace Configurator.API
 
                     // Only the ОБЩ tags among these codes that the meter defines are read; any
                     // code the meter lacks is left out of the dictionary.
-                    var codeOrdinals = new string[] { "ИД", "СР", "ЧР" };
+                    var codeOrdinals = new string[] { "ИД", "СР", "ЧР", "serial" };
                     var tags = new Dictionary<string, DataTag>();
                     foreach (var o in codeOrdinals)
                     {
@@ -97,8 +97,7 @@ namespace Configurator.API
                     Id = Convert.ToString(tags["ИД"]?.Value ?? "");
                     try
                     {
-                        // The dictionary keys are only "ИД", "СР" and "ЧР", so this lookup throws,
-                        // the empty catch swallows it, and serial stays empty.
+                        // A meter without the "serial" tag has no such key; serial then stays empty.
                         serial = Convert.ToString(tags["serial"]?.Value ?? "");
                     }
                     catch { }
@@ -142,11 +141,11 @@ namespace Configurator.API
                     try
                     {
                         (protocol as SPBusProtocol).readTags(transitional ? (int?)own : null, transitional ? (int?)dev : null, "", new int[4], new int[] { 8, 99, 24, 25 }, out var values, out var _);
-                        // Any failure in this read makes Attach return null instead of throwing.
+                        // A failure in this read is rethrown with its message, as detection is.
                         Id = values[0];
                         try { serial = values[1]; } catch { } // такого параметра может не быть
                     }
-                    catch (Exception) { return null; }
+                    catch (Exception e) { throw new Exception(e.Message); }
                     // SPBus meters are always reported as unprotected here.
                     return new ConnectionData { protocol = protocol, meter = m, Id = Id, SerialNumber = serial, IsProtected = false };
                 }

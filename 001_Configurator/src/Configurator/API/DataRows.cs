@@ -69,9 +69,9 @@ namespace Configurator.API
         public DataRow6(Meter m, DataTag t)
         {
             channel = t.Channel.Name;
-            // For channels other than "0" the channel name is removed from the address to leave
-            // the parameter name; for example, channel "1" with address "1054" gives "054".
-            parameter = t.Channel.Name == "0" ? t.Address : t.Address.Replace(t.Channel.Name, "");
+            // For channels other than "0" the channel name that starts the address is cut off to
+            // leave the parameter name; for example, channel "1" with address "1101" gives "101".
+            parameter = t.Channel.Name == "0" ? t.Address : t.Address.Substring(t.Channel.Name.Length);
             value = t.Value != null ? t.Value.ToString() : "";
             EU = t.EU;
             // If the tag has no description, the one from the container with the same ordinal is

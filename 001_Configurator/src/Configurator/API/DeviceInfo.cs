@@ -122,7 +122,7 @@ namespace Configurator.API
                         }
                         else if (tag.Value is Int32 || tag.Value is UInt32)
                         {
-                            sum = Convert.ToUInt32(tag.Value);
+                            sum = tag.Value is Int32 ? unchecked((uint)(int)tag.Value) : (uint)tag.Value;
                             len = 4;
                         }
                         else
