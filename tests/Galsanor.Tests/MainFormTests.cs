@@ -103,6 +103,15 @@ namespace Galsanor.Tests {
 			Call(form, "OnMruItemClick", 1, "/tmp/no-such-config.xml");
 			Assert.StartsWith("ошибка чтения файла", failed());
 			Assert.DoesNotContain(recent(), r => r.EndsWith("/tmp/no-such-config.xml"));
+
+			// Opening a file that is no configuration tells so and keeps the current one.
+			File.WriteAllText(file, "not a configuration");
+			Field<OpenFileDialog>(form, "openFileDialog").FileName = file;
+			failed = AnswerMessage(DialogResult.OK);
+			Answer("DialogForm", f => All(f).OfType<Button>().First(b => b.Text == "Open").PerformClick());
+			Handler(form, "actionFileOpen_Execute");
+			Assert.StartsWith("ошибка чтения файла", failed());
+			Assert.Equal(Path.GetFullPath(das.ConfigFile), cfg.FileName);
 			File.Delete(file);
 		}
 

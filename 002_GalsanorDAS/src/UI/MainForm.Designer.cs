@@ -239,7 +239,7 @@ namespace Galsanor.DAS.UI
             this.copyToolStripMenuItem.Image = ((System.Drawing.Image)(resources.GetObject("copyToolStripMenuItem.Image")));
             this.copyToolStripMenuItem.Name = "copyToolStripMenuItem";
             this.copyToolStripMenuItem.ShortcutKeyDisplayString = "Ctrl+D";
-            this.copyToolStripMenuItem.ShortcutKeys = ((System.Windows.Forms.Keys)((System.Windows.Forms.Keys.Control | System.Windows.Forms.Keys.C)));
+            this.copyToolStripMenuItem.ShortcutKeys = ((System.Windows.Forms.Keys)((System.Windows.Forms.Keys.Control | System.Windows.Forms.Keys.D)));
             this.copyToolStripMenuItem.Size = new System.Drawing.Size(196, 30);
             this.copyToolStripMenuItem.Text = "Клонировать";
             this.copyToolStripMenuItem.ToolTipText = "Клонировать выделенный элемент конфигурации";

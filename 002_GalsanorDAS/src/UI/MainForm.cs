@@ -639,9 +639,17 @@ namespace Galsanor.DAS.UI
 
             if (this.openFileDialog.ShowDialog() == DialogResult.OK)
             {
-                using (new WaitCursor())
+                try
                 {
-                    this.cfg = new Galsanor.Config.CConfig(openFileDialog.FileName, this.ConfigMessageProcessor);
+                    using (new WaitCursor())
+                    {
+                        this.cfg = new Galsanor.Config.CConfig(openFileDialog.FileName, this.ConfigMessageProcessor);
+                    }
+                }
+                catch (Exception exception)
+                {
+                    MessageBox.Show(exception.Message, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
                 }
                 this.ShowConfig();
                 mruStripMenu.AddFile(openFileDialog.FileName);
@@ -1269,12 +1277,16 @@ namespace Galsanor.DAS.UI
 
         private Object uiResult;
         private WaitForm waitForm;
+        private BackgroundWorker uiWorker;
         /// <summary>
         /// The worker was started from the UI thread, so this runs there. Setting DialogResult ends
-        /// the modal ShowDialog in processUIDataExchange.
+        /// the modal ShowDialog in processUIDataExchange. A worker of a cancelled exchange that ends
+        /// after a newer one began is not the current worker and is ignored.
         /// </summary>
         private void workerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (sender != uiWorker)
+                return;
             uiResult = e.Result;
             waitForm.DialogResult = DialogResult.OK;
         }
@@ -1295,6 +1307,7 @@ namespace Galsanor.DAS.UI
                 new RunWorkerCompletedEventHandler(workerCompleted);
  
             this.waitForm =  new WaitForm(UI_IO_Cancelled);
+            this.uiWorker = backgroundWorker1;
 
             backgroundWorker1.RunWorkerAsync(ioTask);
 
@@ -1372,7 +1385,10 @@ namespace Galsanor.DAS.UI
             WriteValueForm f = new WriteValueForm(cn.NamePath);
             f.Value = n.Value == null ? "" : n.Value.ToString();
             if (f.ShowDialog() != DialogResult.OK)
+            {
+                f.Dispose();
                 return;
+            }
             string valToWrite = f.Value;
             f.Dispose();
 
@@ -1619,7 +1635,7 @@ namespace Galsanor.DAS.UI
                     // add to form TreeView
                     AdvNode mn = new AdvNode(newCN);
                     modelAddChildNode(this.cfgView, (AdvNode)parentNode.Tag, mn);
-                    ShowInTree(this.cfgView, mn, newCN.Leafs.Count > 0, false);
+                    ShowInTree(this.cfgView, mn, newCN.Leafs != null && newCN.Leafs.Count > 0, false);
                     this.updateTitle();
                     this.updateControls();
                 }
