@@ -1294,8 +1294,9 @@ namespace Galsanor.DAS.UI
         /// <summary>
         /// Runs the remote call on a BackgroundWorker while a modal WaitForm blocks this thread.
         /// workerCompleted closes the form with OK. On the form's cancel path, UI_CancelIO is
-        /// called and the result is not OK. ioResult comes from uiResult, which is written only on
-        /// completion, so callers must check dialogRes before relying on it.
+        /// called and the result is not OK. ioResult comes from uiResult, which is cleared here and
+        /// written only on this exchange's completion, so callers must check dialogRes before
+        /// relying on it.
         /// </summary>
         private void processUIDataExchange(IOTask ioTask, out Object ioResult, out DialogResult dialogRes)
         {
@@ -1308,6 +1309,7 @@ namespace Galsanor.DAS.UI
  
             this.waitForm =  new WaitForm(UI_IO_Cancelled);
             this.uiWorker = backgroundWorker1;
+            this.uiResult = null;
 
             backgroundWorker1.RunWorkerAsync(ioTask);
 
