@@ -121,9 +121,9 @@ namespace Galsanor.Comms.Connections {
         }
 
         protected override bool isConflictingWith(Connection Target) {
-            // Two connections conflict only when they name the same port. The cast assumes Target
-            // is a SerialPortConnection; any other type gives a null and throws.
-            if ((Target as SerialPortConnection).port.PortName != port.PortName) {
+            // Two connections conflict only when they name the same port; Open passes only
+            // connections of this type.
+            if ((Target as _WinPortConnection).port.PortName != port.PortName) {
                 return false;
             }
             return true;

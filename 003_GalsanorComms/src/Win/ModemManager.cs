@@ -111,9 +111,11 @@ namespace Galsanor.Comms.Win {
 				tapiManager.Shutdown();
 				tapiManager = null;
 			}
-			if (mList != null) {
-				mList.Clear();
-				mList = null;
+			lock (mListLock) {
+				if (mList != null) {
+					mList.Clear();
+					mList = null;
+				}
 			}
 			if (RegKeyModems != null) {
 				RegKeyModems.Close();

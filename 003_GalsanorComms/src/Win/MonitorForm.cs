@@ -70,6 +70,7 @@ namespace Galsanor.Comms.Win
             // DPI scaling
             var g = CreateGraphics();
             dpiScalingFactor = g.DpiX / 96d;
+            g.Dispose();
             defaultRowHeight = (int)(16 * dpiScalingFactor);
             dgv.RowTemplate.Height = defaultRowHeight;
             foreach (DataGridViewColumn col in dgv.Columns)

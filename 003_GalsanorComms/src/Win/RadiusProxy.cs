@@ -34,8 +34,9 @@ namespace Galsanor.Comms.Win {
         void IUserSessionCallback.OnTimeslot(string bus, TimeSpan period, bool busOwnerChanged) {
             try {
                 RadiusConnection rc;
-                // Reads the map without taking the lock that AssociateBus uses when it writes it.
-                if (busLinks.TryGetValue(bus, out rc)) {
+                // Reads the map under the lock that AssociateBus uses when it writes it.
+                lock (busLinks) busLinks.TryGetValue(bus, out rc);
+                if (rc != null) {
                     rc.OnTimeslot(period, busOwnerChanged);
                 }
             } catch (Exception) {
@@ -45,7 +46,8 @@ namespace Galsanor.Comms.Win {
         void IUserSessionCallback.OnData(string bus, byte[] data) {
             try {
                 RadiusConnection rc;
-                if (busLinks.TryGetValue(bus, out rc)) {
+                lock (busLinks) busLinks.TryGetValue(bus, out rc);
+                if (rc != null) {
                     rc.OnData(data);
                 }
             } catch(Exception) {
