@@ -43,7 +43,7 @@ namespace Galsanor.Core
         [OperationContract] int DA_QueryProperties(int itemHandle, out int numProp, out int[] ids, out string[] names, out string[] descriptions, out object[] values);
         [OperationContract] int DA_GetPropertyValue(int itemHandle, int propertyId, out object value);
         [OperationContract] int BrowseChangePosition(OPCBROWSEDIRECTION direction, ref string branch, string position);
-        [OperationContract] int BrowseItemIDs(OPCBROWSESPACE space, OPCBROWSETYPE type, string dataTypeName, int accessRights, string branch, out string[] itemIds);
+        [OperationContract] int BrowseItemIDs(OPCBROWSESPACE space, OPCBROWSETYPE type, string filter, string dataTypeName, int accessRights, string branch, out string[] itemIds);
         [OperationContract] int BrowseGetFullItemID(string itemDataId, string currBranch, out string fullItemId);
         [OperationContract]
         int DA_GetItemProperties(string itemId, bool returnValues, bool returnAll, ref int numProp, ref int[] propertyIds, out string[] propertyNames,

@@ -4,6 +4,8 @@ using System.Linq;
 using System.ServiceModel;
 using Galsanor.Comms;
 using Galsanor.Config;
+using Microsoft.VisualBasic;
+using Microsoft.VisualBasic.CompilerServices;
 
 namespace Galsanor.Core
 {
@@ -252,9 +254,10 @@ namespace Galsanor.Core
         }
 
         /// <summary>
-        /// Under the branch: the sub-branches, the current-value items, or (flat) every item id below.
+        /// Under the branch: the sub-branches, the current-value items, or (flat) every item id below;
+        /// a filter keeps those that match it as a pattern of the Like operator ("*", "?", "#", "[...]").
         /// </summary>
-        public int BrowseItemIDs(OPCBROWSESPACE space, OPCBROWSETYPE type, string dataTypeName, int accessRights, string branch, out string[] itemIdList)
+        public int BrowseItemIDs(OPCBROWSESPACE space, OPCBROWSETYPE type, string filter, string dataTypeName, int accessRights, string branch, out string[] itemIdList)
         {
             var n = config == null ? null : nodeAt(branch);
             if (n?.Leafs == null)
@@ -266,6 +269,8 @@ namespace Galsanor.Core
             itemIdList = type == OPCBROWSETYPE.OPC_BRANCH ? n.Leafs.Where(l => l.Leafs != null).Select(l => l.Name).ToArray()
                 : type == OPCBROWSETYPE.OPC_LEAF ? n.Leafs.Where(fits).Select(l => l.Name).ToArray()
                 : all(n).Where(fits).Select(l => l.NamePath).ToArray();
+            if (!string.IsNullOrEmpty(filter))
+                itemIdList = itemIdList.Where(id => LikeOperator.LikeString(id, filter, CompareMethod.Text)).ToArray();
             return itemIdList.Length > 0 ? HRESULTS.S_OK : HRESULTS.S_FALSE;
         }
 

@@ -569,10 +569,9 @@ namespace NSPlugin
                 NrItems = 0;
                 ItemIDs = null;
 
-                // DataTypeFilter.Name is read without a null check, and FilterCriteria is not
-                // forwarded. ItemIDs must not be null after the call, or reading its Length
-                // throws.
-                int res = srv.BrowseItemIDs(Galsanor.Core.OPCBROWSESPACE.OPC_NS_V20, (Galsanor.Core.OPCBROWSETYPE)BrowseType, DataTypeFilter.Name, AccessRightsFilter, Branch, out ItemIDs);
+                // DataTypeFilter.Name is read without a null check. ItemIDs must not be null after
+                // the call, or reading its Length throws.
+                int res = srv.BrowseItemIDs(Galsanor.Core.OPCBROWSESPACE.OPC_NS_V20, (Galsanor.Core.OPCBROWSETYPE)BrowseType, FilterCriteria, DataTypeFilter.Name, AccessRightsFilter, Branch, out ItemIDs);
 
                 NrItems = ItemIDs.Length;
 

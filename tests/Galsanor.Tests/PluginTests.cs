@@ -56,6 +56,8 @@ namespace Galsanor.Tests {
 			Assert.Contains(nodes, x => x.ItemID == "Шина M4.ПЕТ-45.ТР1.Т");
 			Assert.All(nodes, x => Assert.Equal("Шина M4.ПЕТ-45.ТР1." + x.Name, x.ItemID));
 			Assert.DoesNotContain(nodes, x => x.Name == "АЧ");
+			plugin.Browse("Шина M4.ПЕТ-45.ТР1", 0, (int) OPCV3BrowseType.OPC_BROWSE_FILTER_ALL, "т*", "", ref cp, out n, out nodes);
+			Assert.Equal(new[] { "Шина M4.ПЕТ-45.ТР1.Т" }, nodes.Select(x => x.ItemID));
 			Assert.Equal(HRESULTS.S_FALSE, plugin.Browse("Шина M4.ПЕТ-45", 0, (int) OPCV3BrowseType.OPC_BROWSE_FILTER_ITEMS, "", "", ref cp, out n, out nodes));
 
 			plugin.BrowseItemIDs((int) OPCBROWSETYPE.OPC_FLAT, "", typeof(void), 0, "Шина СПСеть", out n, out string[] ids);
