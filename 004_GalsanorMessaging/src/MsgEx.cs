@@ -144,6 +144,11 @@ namespace Galsanor.Messaging {
 			runAllowed = false;
 			try { stream?.Close(); }
 			catch { }
+			lock (responseWaitDict) { // ответов больше не будет - отпустить ждущие запросы
+				foreach (rcvSlot slot in responseWaitDict.Values) {
+					slot.evnt.Set();
+				}
+			}
 		}
 
 		internal void messageReceiver() {
@@ -278,17 +283,15 @@ namespace Galsanor.Messaging {
 			return frameBuf;
 		}
 
-		private bool sendMessage(Message m) {
+		private void sendMessage(Message m) {
 			byte[] buf = MessageToFrame(m);
 			lock (stream) {
 				try { stream.Write(buf, 0, buf.Length); }
 				catch (Exception) {
 					Stop(); // остановить чтение с разорванного канала
 					OnChannelFailure?.Invoke(this);
-					return false;
 				}
 			}
-			return true;
 		}
 
 		/// <summary>
@@ -327,10 +330,11 @@ namespace Galsanor.Messaging {
 			}
 
 			try {
-				if (!sendMessage(req)) {
-					throw new IOException("канал разорван, запрос не отправлен");
-				}
+				sendMessage(req);
 				if (slot.evnt.WaitOne(reqTimeout.HasValue ? reqTimeout.Value : -1)) {
+					if (slot.respMsg == null) {
+						throw new IOException("канал разорван, ответа не будет");
+					}
 					return slot.respMsg;
 				}
 				throw new TimeoutException("таймаут вызова удалённого метода");

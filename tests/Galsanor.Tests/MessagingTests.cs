@@ -139,8 +139,15 @@ namespace Galsanor.Tests {
 			var broken = new MemoryStream();
 			broken.Close();
 			var request = System.Threading.Tasks.Task.Run(() => Exchanger("client", broken).Request(new PingRequest()));
-			var ex = Assert.ThrowsAny<AggregateException>(() => request.Wait(5000));
-			Assert.IsType<IOException>(ex.InnerException);
+			Assert.IsType<IOException>(Assert.ThrowsAny<AggregateException>(() => request.Wait(5000)).InnerException);
+
+			// The peer goes away while the request waits for its answer.
+			var client = Exchanger("client", near.GetStream());
+			client.Start();
+			request = System.Threading.Tasks.Task.Run(() => client.Request(new PingRequest()));
+			Thread.Sleep(100);
+			far.Close();
+			Assert.IsType<IOException>(Assert.ThrowsAny<AggregateException>(() => request.Wait(5000)).InnerException);
 		}
 
 		[Fact]
