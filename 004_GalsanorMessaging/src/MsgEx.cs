@@ -1,84 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net.Http;
-using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
-using System.Runtime.Serialization.Formatters;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Text;
 
 namespace Galsanor.Messaging {
-	/// <summary>
-	/// Фрейм должен всегда иметь длину кратную 4.
-	/// Это облегчает поиск по указанному шаблону байт и позволяет безопасно
-	/// проглатывать неформатованный мусор ДО НАЧАЛА фрейма, не дожидаясь формирования заголовка.
-	/// </summary>
-	[StructLayout(LayoutKind.Sequential, Pack = 1, Size = 16)]
-	class FrameHeader {
-		public static readonly byte[] FRAME_MARKER = Encoding.ASCII.GetBytes("!MSG");
-		public static readonly int Length = Marshal.SizeOf(new FrameHeader(0, FrameOptions.None));
-
-		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
-		public readonly byte[] frameStart;
-		[MarshalAs(UnmanagedType.U1)]
-		public readonly FrameOptions frameOptions;
-		[MarshalAs(UnmanagedType.U1)]
-		public readonly byte reserved1;
-		[MarshalAs(UnmanagedType.U1)]
-		public readonly byte reserved2;
-		[MarshalAs(UnmanagedType.U1)]
-		public readonly byte reserved3;
-		[MarshalAs(UnmanagedType.U1)]
-		public readonly byte reserved4;
-		[MarshalAs(UnmanagedType.U1)]
-		public readonly byte reserved5;
-		[MarshalAs(UnmanagedType.U4)]
-		public readonly int payloadLength;
-		[MarshalAs(UnmanagedType.U2)]
-		public readonly UInt16 crc16;
-
-		public FrameHeader() { }
-		public FrameHeader(int payloadLen, FrameOptions options) { frameStart = FRAME_MARKER; payloadLength = payloadLen; frameOptions = options; }
-
-		public static FrameHeader FromByteArray(byte[] buf, int offset) {
-			IntPtr ptr = Marshal.AllocHGlobal(Length);
-			Marshal.Copy(buf, offset, ptr, Length);
-			FrameHeader retval = new FrameHeader();
-			Marshal.PtrToStructure(ptr, retval);
-			Marshal.FreeHGlobal(ptr);
-			return retval;
-		}
-
-		public byte[] AsByteArray() {
-			int size = Marshal.SizeOf(this);
-			byte[] retval = new byte[size];
-			IntPtr tmpPtr = Marshal.AllocHGlobal(size);
-			Marshal.StructureToPtr(this, tmpPtr , true);
-			Marshal.Copy(tmpPtr, retval, 0, size);
-			Marshal.FreeHGlobal(tmpPtr);
-			BitConverter.GetBytes(FrameHeader.CRC16(retval, 0, size - sizeof(UInt16))).CopyTo(retval, size - sizeof(UInt16));
-			return retval;
-		}
-
-		public static ushort CRC16(byte[] buf, int offset, int len) {
-			UInt16 crc = 0;
-			while (len-- > 0) {
-				crc ^= (UInt16) (buf[offset++] << 8);
-				for (int i = 0; i < 8; ++i) {
-					if ((crc & 0x8000) != 0) {
-						crc = (UInt16) ((crc << 1) ^ 0x1021);
-					} else {
-						crc = (UInt16) (crc << 1);
-					}
-				}
-			}
-			return crc;
-		}
-	}
-
 	/// <summary>
 	/// обработчики направлений передачи GUI могут указывать наличие длительной операции
 	/// например: рассылка SMS
@@ -161,7 +89,7 @@ namespace Galsanor.Messaging {
 					FrameHeader f;
 					Message msg;
 
-					do { // hdr.mgk not found in buffer
+					do { // frame marker not found in buffer
 						if (bytesInBuf < FrameHeader.FRAME_MARKER.Length) { // мало данных для поиска маркера - дочитать
 							int bytesRead = stream.Read(buf, bytesInBuf, buf.Length - bytesInBuf);
 							if (bytesRead == 0) {
@@ -181,7 +109,7 @@ namespace Galsanor.Messaging {
 							bytesInBuf = tail;
 						}
 					} while (idx < 0);
-					// at this point, hdr.mgk is at the beginning of buffer for sure
+					// at this point, the frame marker is at the beginning of buffer for sure
 
 					while (bytesInBuf < FrameHeader.Length) { // дочитать заголовок целиком
 						int bytesRead = stream.Read(buf, bytesInBuf, buf.Length - bytesInBuf);
@@ -331,7 +259,7 @@ namespace Galsanor.Messaging {
 
 			try {
 				sendMessage(req);
-				if (slot.evnt.WaitOne(reqTimeout.HasValue ? reqTimeout.Value : -1)) {
+				if (slot.evnt.WaitOne(reqTimeout ?? -1)) {
 					if (slot.respMsg == null) {
 						throw new IOException("канал разорван, ответа не будет");
 					}
