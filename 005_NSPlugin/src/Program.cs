@@ -1,13 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.ServiceModel;
-using System.ServiceModel.Channels;
 
 using NLog;
 using NLog.Config;
 using NLog.Targets;
-using NLog.Conditions;
-using NLog.Filters;
 using NLog.Layouts;
 
 using Galsanor.Core;
@@ -116,7 +113,7 @@ namespace NSPlugin
 
 
 
-        public int CreateServerItems(string pszParamas)
+        public int CreateServerItems(string pszParams)
         {
             // Any failure during setup ends the whole process instead of leaving a half-built
             // channel behind.
@@ -154,7 +151,7 @@ namespace NSPlugin
                     if (srv == null)
                     {
                         Log(NLog.LogLevel.Error, "server creation failed");
-                        return (int)HRESULTS.E_FAIL;
+                        return HRESULTS.E_FAIL;
                     }
 
                     // channel robustness control
@@ -179,12 +176,12 @@ namespace NSPlugin
                 // Environment.Exit does not return, so the return after it is never reached.
                 Log(NLog.LogLevel.Fatal, "exception in CreateServerItems()", e);
                 // this will force OPCSERVERWCF to terminate
-                Environment.Exit((int)HRESULTS.E_FAIL);
-                return (int)HRESULTS.E_FAIL;
+                Environment.Exit(HRESULTS.E_FAIL);
+                return HRESULTS.E_FAIL;
             }
 
             Log(NLog.LogLevel.Trace, "CreateServerItems() competed successfully");
-            return (int)HRESULTS.S_OK;
+            return HRESULTS.S_OK;
         }
 
         private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
@@ -248,7 +245,7 @@ namespace NSPlugin
         public int cbPong()
         {
             Log(NLog.LogLevel.Trace, "WCF callback channel keepalive");
-            return (int)HRESULTS.S_OK;
+            return HRESULTS.S_OK;
         }
 
         /// <summary>
@@ -390,7 +387,7 @@ namespace NSPlugin
                 // Only the type's short name crosses the channel, not the Type object itself.
                 DataType = info.DataType.Name;
 
-                return (int)HRESULTS.S_OK;
+                return HRESULTS.S_OK;
             }
             catch (Exception e)
             {
@@ -408,7 +405,7 @@ namespace NSPlugin
             BranchDelimiter = BranchSeparator;
             validateMode = (int)ValidateMode.UnknownItems;
 
-            return (int)HRESULTS.S_OK;
+            return HRESULTS.S_OK;
         }
 
         public int ServerInstancesChange(int action, int instanceHandle)
@@ -485,7 +482,7 @@ namespace NSPlugin
                 throw;
             }
 
-            return (int)HRESULTS.S_OK;
+            return HRESULTS.S_OK;
         }
 
         public int WriteItems(int instanceHandle, DeviceItemValue[] divs, out int[] errors)
@@ -496,15 +493,15 @@ namespace NSPlugin
 
                 // Splits the values into parallel handle and value arrays, so index i in each
                 // refers to the same item.
-                int[] h = new int[divs.Length];
-                object[] v = new object[divs.Length];
+                int[] handles = new int[divs.Length];
+                object[] values = new object[divs.Length];
 
                 for (int i = 0; i < divs.Length; i++)
                 {
-                    h[i] = divs[i].Handle;
-                    v[i] = divs[i].Value;
+                    handles[i] = divs[i].Handle;
+                    values[i] = divs[i].Value;
                 }
-                return srv.DA_WriteItems(h, v, out errors);
+                return srv.DA_WriteItems(handles, values, out errors);
             }
             catch (Exception e)
             {
@@ -518,7 +515,7 @@ namespace NSPlugin
             Log(NLog.LogLevel.Error, "this WriteItems() variant should not ever be called");
 
             errors = new int[] { };
-            return (int)HRESULTS.E_FAIL;
+            return HRESULTS.E_FAIL;
         }
 
         public int QueryProperties(int ItemHandle, out int numProp, out int[] IDs, out string[] Names, out string[] Descriptions, out object[] Values)
@@ -606,22 +603,22 @@ namespace NSPlugin
             try
             {
                 int branchCount = 0;
-                string[] brancheNames = new string[] { };
+                string[] branchNames = new string[] { };
                 if ((browseType == (int)OPCV3BrowseType.OPC_BROWSE_FILTER_ALL) || (browseType == (int)OPCV3BrowseType.OPC_BROWSE_FILTER_BRANCHES))
                 {
                     // typeof(void) is passed because BrowseItemIDs reads the filter's Name without
                     // a null check.
-                    BrowseItemIDs((int)OPCBROWSETYPE.OPC_BRANCH, nameFilter, typeof(void), 0, branch, out branchCount, out brancheNames);
+                    BrowseItemIDs((int)OPCBROWSETYPE.OPC_BRANCH, nameFilter, typeof(void), 0, branch, out branchCount, out branchNames);
                 }
 
-                int leaveCount = 0;
-                string[] leaveNames = new string[] { };
+                int leafCount = 0;
+                string[] leafNames = new string[] { };
                 if ((browseType == (int)OPCV3BrowseType.OPC_BROWSE_FILTER_ALL) || (browseType == (int)OPCV3BrowseType.OPC_BROWSE_FILTER_ITEMS))
                 {
-                    BrowseItemIDs((int)OPCBROWSETYPE.OPC_LEAF, nameFilter, typeof(void), 0, branch, out leaveCount, out leaveNames);
+                    BrowseItemIDs((int)OPCBROWSETYPE.OPC_LEAF, nameFilter, typeof(void), 0, branch, out leafCount, out leafNames);
                 }
 
-                nodes = new BrowseNodeInfo[branchCount + leaveCount];
+                nodes = new BrowseNodeInfo[branchCount + leafCount];
                 numNodes = nodes.Length;
 
                 for (int i = 0; i < numNodes; i++)
@@ -633,20 +630,20 @@ namespace NSPlugin
                         // The ItemID is the branch path joined to the name with '.'. At the root
                         // (an empty branch) it is just the name. For example, branch "A" and name
                         // "B" give "A.B".
-                        nodes[i].ItemID = (branch == "") ? (brancheNames[i]) : (branch + "." + brancheNames[i]);
-                        nodes[i].Name = brancheNames[i];
+                        nodes[i].ItemID = (branch == "") ? (branchNames[i]) : (branch + BranchSeparator + branchNames[i]);
+                        nodes[i].Name = branchNames[i];
                         continue; 
                     }
                     else
                     {
                         nodes[i].Flags = (int)OPCV3NodeType.OPC_BROWSE_ISITEM;
-                        nodes[i].ItemID = (branch == "") ? (leaveNames[i - branchCount]) : (branch + "." + leaveNames[i - branchCount]);
-                        nodes[i].Name = leaveNames[i - branchCount];
+                        nodes[i].ItemID = (branch == "") ? (leafNames[i - branchCount]) : (branch + BranchSeparator + leafNames[i - branchCount]);
+                        nodes[i].Name = leafNames[i - branchCount];
                     }
                 }
 
                 // S_FALSE signals that the browse found nothing.
-                return (numNodes > 0)? ((int)HRESULTS.S_OK) : ((int)HRESULTS.S_FALSE);
+                return numNodes > 0 ? HRESULTS.S_OK : HRESULTS.S_FALSE;
             }
             catch(Exception e)
             {
