@@ -34,15 +34,14 @@ namespace Configurator.API
                 // Automatic baud detection is used only when the user chose NONE and the bus is
                 // not M4.
                 bool autoBaud = baud == BaudRate.NONE && connectionType != ConnectionBusType.M4;
-                // These flags are true when the bus is not of the named type, and they are passed
-                // straight to AutodetectSPT in that form.
-                bool SPBUS = connectionType != ConnectionBusType.SPbus;
-                bool M4_0 = connectionType != ConnectionBusType.M4;
+                // A protocol is possible unless the user chose the other bus.
+                bool m4Possible = connectionType != ConnectionBusType.SPbus;
+                bool spbusPossible = connectionType != ConnectionBusType.M4;
                 // A serial line opened at a chosen baud is probed at its current rate; modem lines
                 // get an 8000 timeout, and every other line keeps its own ReadTimeout.
                 lock (this)
                     m = Protocol.AutodetectSPT(connection, (connection is SerialConnection && baud != BaudRate.NONE) ?
-                        (connection as SerialConnection).BaudRate : BaudRate.NONE, (connection is TapiModemConnection) ? 8000 : connection.ReadTimeout, SPBUS, M4_0, autoBaud, transitional ? (byte?)own : null, transitional ? (byte?)dev : null, out _, out _, out _);
+                        (connection as SerialConnection).BaudRate : BaudRate.NONE, (connection is TapiModemConnection) ? 8000 : connection.ReadTimeout, m4Possible, spbusPossible, autoBaud, transitional ? (byte?)own : null, transitional ? (byte?)dev : null, out _, out _, out _);
                 // When autodetection finds no meter, the caller receives null rather than an
                 // exception.
                 if (m == null)
@@ -70,7 +69,7 @@ namespace Configurator.API
                     var protocol = new M4Protocol(BaudRate.NONE) { connection = connection };
                     try
                     {
-                        (protocol as M4Protocol).SelectDeviceAndChannel(m as Galsanor4, transitional ? (byte?)dev : 0xFF, 0);
+                        protocol.SelectDeviceAndChannel(m as Galsanor4, transitional ? (byte?)dev : 0xFF, 0);
                     }
                     catch (Exception e)
                     {
@@ -91,7 +90,7 @@ namespace Configurator.API
                     }
                     // All found tags are refreshed in a single call with the cache allowed before
                     // their values are read.
-                    new ConfiguratorAPI().RefreshTags((protocol as M4Protocol), m, tags.Values.ToArray(), true, transitional, own, dev);
+                    new ConfiguratorAPI().RefreshTags(protocol, m, tags.Values.ToArray(), true, transitional, own, dev);
                     // Indexing by "ИД" throws KeyNotFoundException when the meter has no such tag;
                     // a null value becomes an empty string.
                     Id = Convert.ToString(tags["ИД"]?.Value ?? "");
@@ -111,7 +110,7 @@ namespace Configurator.API
                     // The protocol is cast to Galsanor4M here, so a Galsanor4 meter of another subtype
                     // would reach readTagsM4 as null.
                     lock (this)
-                        vals = (protocol as M4Protocol).readTagsM4(m as Galsanor4M, 0xFF, indexes, pProt, out opers);
+                        vals = protocol.readTagsM4(m as Galsanor4M, 0xFF, indexes, pProt, out opers);
 
                     // The meter counts as protected only when the first value read, converted to a
                     // string, equals "1".
@@ -120,13 +119,13 @@ namespace Configurator.API
                 else if (m is Galsanor6)
                 {
                     //SPT
-                    Protocol protocol = new SPBusProtocol(true) { connection = connection };
+                    var protocol = new SPBusProtocol(true) { connection = connection };
 
                     try
                     {
                         // The meter is detected again over SPBus from parameter 099, and the
                         // result replaces the m passed in.
-                        m = DetectX6Remote(protocol as SPBusProtocol, out _, out _, transitional, transitional ? (int?)own : null, transitional ? (int?)dev : null);
+                        m = DetectX6Remote(protocol, out _, out _, transitional, transitional ? (int?)own : null, transitional ? (int?)dev : null);
                     }
                     catch (Exception e)
                     {
@@ -140,7 +139,7 @@ namespace Configurator.API
                     // first two values are used.
                     try
                     {
-                        (protocol as SPBusProtocol).readTags(transitional ? (int?)own : null, transitional ? (int?)dev : null, "", new int[4], new int[] { 8, 99, 24, 25 }, out var values, out var _);
+                        protocol.readTags(transitional ? (int?)own : null, transitional ? (int?)dev : null, "", new int[4], new int[] { 8, 99, 24, 25 }, out var values, out var _);
                         // A failure in this read is rethrown with its message, as detection is.
                         Id = values[0];
                         try { serial = values[1]; } catch { } // такого параметра может не быть

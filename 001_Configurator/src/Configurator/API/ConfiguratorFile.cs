@@ -30,7 +30,7 @@ namespace Configurator.API
 				}
 			}
 
-			public (string Cid, string CserialNumber) GetIdAndSerialFromFile(string name)
+			public (string id, string serial) GetIdAndSerialFromFile(string name)
 		{
 				string id = null;
 				string serial = null;
@@ -50,8 +50,8 @@ namespace Configurator.API
 				throw new Exception("Ошибка при обработке файла!");
 			}
 			
-				var attribute1 = doc.Element("TagList").Attribute("SerialNumber"); 
-				serial = attribute1 == null ? "" : attribute1.Value;
+				var serialAttribute = doc.Element("TagList").Attribute("SerialNumber"); 
+				serial = serialAttribute == null ? "" : serialAttribute.Value;
 
 			
 
@@ -95,7 +95,7 @@ namespace Configurator.API
 			{
 				// Flattened list of DataTag6Container tags, used only to look up a group name for
 				// ordinals that hold several tags.
-				IEnumerable<Tag> dt = TagListFiller.GetTagsIEnum(m).ToArray()
+				IEnumerable<Tag> containers = TagListFiller.GetTagsIEnum(m).ToArray()
 				.Select(x => x.Where(a => a is DataTag6Container))
 				.SelectMany(x => x);
 
@@ -141,13 +141,13 @@ namespace Configurator.API
 					{
 						if (dataTagGroup.Count() == 1)
 						{
-							var cxz = dataTagGroup.First();
-							el.Add(CreateFileElement(cxz.tag, cxz.value ?? "", cxz.oper, cxz.eu, true, m is Galsanor4));
+							var single = dataTagGroup.First();
+							el.Add(CreateFileElement(single.tag, single.value ?? "", single.oper, single.eu, true, m is Galsanor4));
 						}
 						else
 						{
-							// Throws if no container in dt has this ordinal.
-							var tag = dt.First(x => x.Ordinal == dataTagGroup.Key);
+							// Throws if no container in containers has this ordinal.
+							var tag = containers.First(x => x.Ordinal == dataTagGroup.Key);
 							XElement dataTagGroupEl = new XElement("TagGroup");
 							dataTagGroupEl.Add(new XAttribute("Ordinal", dataTagGroup.Key));
 							dataTagGroupEl.Add(new XAttribute("Name", tag.def.Name ?? ""));

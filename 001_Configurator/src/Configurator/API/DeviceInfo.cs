@@ -37,9 +37,9 @@ namespace Configurator.API
             else
             {
                 // m6
-                string[] serial, devInfo;
-                ReadIdxTags6(conn as SPBusProtocol, 0, 99, 0, 2, out serial, out devInfo, transitional, ownAdr, devAdr);
-                result = serial;
+                string[] values, eus;
+                ReadIdxTags6(conn as SPBusProtocol, 0, 99, 0, 2, out values, out eus, transitional, ownAdr, devAdr);
+                result = values;
             }
             return result;
         }
@@ -100,10 +100,10 @@ namespace Configurator.API
                     sb.AppendFormat("ИД: {0}\r\n", MeterID);
 
                     //ГОСТ - (xx) ОБЩ 018(Б КСБД)
-                    var GostI = (TagDef4M)m.Tags.Find("ОБЩ", "КСБД");
-                    if (GostI != null)
+                    var checksumDef = (TagDef4M)m.Tags.Find("ОБЩ", "КСБД");
+                    if (checksumDef != null)
                     {
-                        var tag = new DataTag(GostI);
+                        var tag = new DataTag(checksumDef);
                         new ReadWriteParameters().RefreshTags(conn, m, new[] { tag }, false, transitional, ownAdr, devAdr);
                         uint sum;
                         int len;
@@ -133,9 +133,9 @@ namespace Configurator.API
                 else if (m is Galsanor6)
                 {
                     // m6
-                    string[] values026, eus026;
-                    ReadIdxTags6(conn as SPBusProtocol, 0, 99, 0, 2, out values026, out eus026, transitional, ownAdr, devAdr);
-                    sb.AppendLine(values026[0] + "\r\n" + "Заводской номер: " + values026[1]);
+                    string[] values099, eus099;
+                    ReadIdxTags6(conn as SPBusProtocol, 0, 99, 0, 2, out values099, out eus099, transitional, ownAdr, devAdr);
+                    sb.AppendLine(values099[0] + "\r\n" + "Заводской номер: " + values099[1]);
 
                     sb.AppendLine(LINE);//-----------------------
 

@@ -23,9 +23,9 @@ namespace Configurator.API
             {
                 if (vtag.def is DataTagDef6)
                 {
-                    var mask = protocol as SPBusProtocol;
+                    var spbus = protocol as SPBusProtocol;
                     var tagDef = vtag.def as DataTagDef6;
-                    errorMessage = mask.writeTag(transitional ? ownAdr : null, transitional ? devAdr : null, vtag.Channel.No, tagDef.Ordinal, tagDef.Index, newValue, null, false);
+                    errorMessage = spbus.writeTag(transitional ? ownAdr : null, transitional ? devAdr : null, vtag.Channel.No, tagDef.Ordinal, tagDef.Index, newValue, null, false);
                     // Device replies are mapped to short messages by prefix, checked in lowercase;
                     // any other non-empty reply is shown quoted, and an empty reply means success.
                     if (errorMessage.ToLower().StartsWith("не вводится")) errorMessage = "защита от записи";
@@ -34,12 +34,12 @@ namespace Configurator.API
                 }
                 else if (vtag.def is TagDef4M)
                 {
-                    var mask = protocol as M4Protocol;
+                    var m4bus = protocol as M4Protocol;
                     object par = string.IsNullOrEmpty(newValue.Trim()) ? null : newValue;
                     var param = new TagWriteData { channel = vtag.Channel.No, ordinal = vtag.Ordinal, value = par, oper = setOperative };
                     // Outside transitional mode the device address 0xFF is sent; only the first
                     // result slot is checked, because exactly one parameter is written.
-                    byte?[] rv = mask.WriteParamsM4(m as Galsanor4M, transitional ? (byte?)devAdr : (byte)0xFF, new[] { param });
+                    byte?[] rv = m4bus.WriteParamsM4(m as Galsanor4M, transitional ? (byte?)devAdr : (byte)0xFF, new[] { param });
                     if (rv[0] != null)
                         errorMessage = ((ErrorCode)rv[0].Value).GetDescription();
                     else
@@ -47,7 +47,7 @@ namespace Configurator.API
                 }
                 else if (vtag.def is TagDef4L) // Логика-4Л
                 {
-                    var mask            = protocol as M4Protocol;
+                    var m4bus           = protocol as M4Protocol;
                     int channel         = vtag.Channel.No;
                     int param_ordinal   = vtag.Ordinal;
 
@@ -57,7 +57,7 @@ namespace Configurator.API
                     if (value == null) { errorMessage = ""; }
                     else
                     {
-                        mask.WriteParameterL4(m as Galsanor4L, transitional ? (byte?)devAdr : (byte)0xFF, (byte)channel, param_ordinal, value.ToString(), setOperative);
+                        m4bus.WriteParameterL4(m as Galsanor4L, transitional ? (byte?)devAdr : (byte)0xFF, (byte)channel, param_ordinal, value.ToString(), setOperative);
                         errorMessage = "";
                     }
                 }
@@ -181,7 +181,7 @@ namespace Configurator.API
             lock (this)
             {
                 string[] values, eus;
-                spbus.readTags(transitional ? ownAdr : null, transitional ? devAdr : null, "", channels.ToArray(), ordinals.ToArray(), out values, out eus);
+                spbus.readTags(transitional ? ownAdr : null, transitional ? devAdr : null, "", channels, ordinals, out values, out eus);
                 for (int i = 0; i < ordinals.Length; i++)
                 {
                     tags[i].Value = values[i];

@@ -52,14 +52,14 @@ namespace Configurator.API
         /// </summary>
         public static T Do<T>(Func<T> action)
         {
-            return Do(action, TimeSpan.FromMilliseconds(milliseconds));
+            return Do(action, TimeSpan.FromMilliseconds(defaultRetryIntervalMs));
         }
 
         public static void Do(Action action)
         {
-            Do(action, TimeSpan.FromMilliseconds(milliseconds));
+            Do(action, TimeSpan.FromMilliseconds(defaultRetryIntervalMs));
         }
 
-        private const int milliseconds = 500;
+        private const int defaultRetryIntervalMs = 500;
     }
 }

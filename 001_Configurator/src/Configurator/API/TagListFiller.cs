@@ -18,10 +18,10 @@ namespace Configurator.API
         private static int channel6sorter(ChannelDef a, ChannelDef b)
         {
             string[] order = new[] { "0", "т", "п", "г", "к", "р" };
-            int ix = Array.IndexOf(order, a.Prefix.ToLower());
-            int i1 = Array.IndexOf(order, b.Prefix.ToLower());
+            int orderA = Array.IndexOf(order, a.Prefix.ToLower());
+            int orderB = Array.IndexOf(order, b.Prefix.ToLower());
 
-            return ix - i1;
+            return orderA - orderB;
         }
 
         /// <summary>
@@ -30,12 +30,12 @@ namespace Configurator.API
         /// </summary>
         private static Channel[] GetChannels(this Meter meter)
         {
-            var aux = meter.Channels.ToList();
+            var channelDefs = meter.Channels.ToList();
             if (meter is Galsanor6)
-                aux.Sort(channel6sorter);
+                channelDefs.Sort(channel6sorter);
 
             var channels = new List<Channel>();
-            foreach (var c in aux)
+            foreach (var c in channelDefs)
                 for (var i = c.Start; i < (c.Start + c.Count); i++)
                     channels.Add(new Channel(c, i));
             return channels.ToArray();
@@ -54,9 +54,9 @@ namespace Configurator.API
             List<Tag> tags = new List<Tag>();
             DataTag6Container dataTag6 = null;
 
-            var qqq = meter.Tags.All.Where(x => x.ChannelDef.Prefix == channel.def.Prefix).ToArray();
-            var www = meter.Containers.All.Where(x => x.ChannelDef.Prefix == channel.def.Prefix).ToArray();
-            foreach (var tagDef in qqq)
+            var tagDefs = meter.Tags.All.Where(x => x.ChannelDef.Prefix == channel.def.Prefix).ToArray();
+            var containers = meter.Containers.All.Where(x => x.ChannelDef.Prefix == channel.def.Prefix).ToArray();
+            foreach (var tagDef in tagDefs)
             {
                 if (tagKinds.Contains(tagDef.Kind))
                 {
@@ -96,11 +96,11 @@ namespace Configurator.API
                             {
                                 // Single throws unless exactly one container with this Ordinal
                                 // exists for the channel prefix.
-                                var container = www.Single(x => x.Ordinal == tagDef6.Ordinal);
+                                var container = containers.Single(x => x.Ordinal == tagDef6.Ordinal);
                                 // Group members are ordered by Index so the container holds them
                                 // in element order.
-                                var tags1 = qqq.Where(x => x.Ordinal == tagDef6.Ordinal).Cast<DataTagDef6>().OrderBy(x => x.Index).ToArray();
-                                dataTag6 = new DataTag6Container(container, channel.No, tags1);
+                                var leafDefs = tagDefs.Where(x => x.Ordinal == tagDef6.Ordinal).Cast<DataTagDef6>().OrderBy(x => x.Index).ToArray();
+                                dataTag6 = new DataTag6Container(container, channel.No, leafDefs);
                                 tags.Add(dataTag6);
                             }
                         }
@@ -127,10 +127,10 @@ namespace Configurator.API
         }
 
         /// <summary>
-        /// Counts tags with each container expanded into its elements; when b is true each
-        /// container also counts one extra row for itself, e.g. a container of 4 elements counts 5.
+        /// Counts tags with each container expanded into its elements; when countContainers is true
+        /// each container also counts one extra row for itself, e.g. a container of 4 elements counts 5.
         /// </summary>
-        public static int TagsCount(this Tag[][] tags, bool b)
+        public static int TagsCount(this Tag[][] tags, bool countContainers)
         {
             int n = 0;
             foreach(var tag in tags)            
@@ -143,7 +143,7 @@ namespace Configurator.API
                         {
                             n++;
                         }
-                        if (b)
+                        if (countContainers)
                             n++;
                     }
                     else
@@ -173,8 +173,7 @@ namespace Configurator.API
 
         public static DataTag[] ConvertTagsToDataTagArray(this IEnumerable<Tag[]> tags)
         {
-            var dt = tags.GetTagsIEnumForTags().ToArray();
-            return dt;
+            return tags.GetTagsIEnumForTags().ToArray();
         }
         
     }

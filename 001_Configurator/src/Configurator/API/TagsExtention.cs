@@ -23,7 +23,7 @@ namespace Configurator.API
                     else if (t is DataTag6Container)
                     {
                         // Galsanor6 containers give one row per element and no row for the container
-                        // itself, unlike TagsCount with b set.
+                        // itself, unlike TagsCount with countContainers set.
                         var t6 = t as DataTag6Container;
                         foreach(var tt6 in t6.tags)
                             yield return new DataRow6(m, tt6);
