@@ -1,12 +1,11 @@
 using Galsanor.Comms.Win;
 using System;
-using System.IO.Ports;
 
 namespace Galsanor.Comms.Connections {
 	/// <summary>
 	/// The connection is served by a WcfSession; everything else comes from RadiusConnection.
 	/// </summary>
-	public class RadiusWcfConnection : Galsanor.Comms.Connections.RadiusConnection {
+	public class RadiusWcfConnection : RadiusConnection {
 
 		public RadiusWcfConnection(int readTimeout, string serverHost, ushort serverPort,
 			string username, string password, string adapterId, int lineId)

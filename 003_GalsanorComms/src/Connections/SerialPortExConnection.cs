@@ -29,18 +29,18 @@ namespace Galsanor.Comms.Connections {
 		public SerialPortExConnection(int readTimeout, String portName, BaudRate baudRate, StopBits stopBits) : base(readTimeout, portName) {
 
 			// BaudRate.NONE falls back to 2400 baud.
-			int baudRate1 = (int)(baudRate == BaudRate.NONE ? BaudRate.rate2400 : baudRate); //by default 2400
+			int portBaudRate = (int)(baudRate == BaudRate.NONE ? BaudRate.rate2400 : baudRate); //by default 2400
 
-			System.IO.Ports.StopBits sb;
+			System.IO.Ports.StopBits portStopBits;
 			switch (stopBits) {
-				case StopBits.one: sb = System.IO.Ports.StopBits.One; break;
-				case StopBits.two: sb = System.IO.Ports.StopBits.Two; break;
+				case StopBits.one: portStopBits = System.IO.Ports.StopBits.One; break;
+				case StopBits.two: portStopBits = System.IO.Ports.StopBits.Two; break;
 				default:
 					throw new Exception("unsupported StopBits");
 			}
 
 			// Data bits are always 8 and parity None here; SetParams can change both later.
-			port = new global::SerialPortEx.SerialPort(portName, baudRate1, System.IO.Ports.Parity.None, 8, sb);
+			port = new global::SerialPortEx.SerialPort(portName, portBaudRate, System.IO.Ports.Parity.None, 8, portStopBits);
 			port.ReadTimeout = readTimeout;
 		} //SerialPortExConnection
 
@@ -74,8 +74,7 @@ namespace Galsanor.Comms.Connections {
 
 		protected override int InternalRead(byte[] buf, int Start, int MaxLength) {
 			try {
-				var nBytes = port.Read(buf, Start, MaxLength);
-				return nBytes;
+				return port.Read(buf, Start, MaxLength);
 			} catch (Exception e) {
 				// Only an exact TimeoutException becomes CommError.Timeout; subclasses and other
 				// errors pass through unchanged.

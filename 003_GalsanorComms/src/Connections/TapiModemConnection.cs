@@ -51,7 +51,7 @@ namespace Galsanor.Comms.Connections {
 
 
 
-		DisconnectModes _dm = DisconnectModes.Unknown;
+		DisconnectModes disconnectMode = DisconnectModes.Unknown;
 
 		public TapiModemConnection(int readTimeout, string modemName, string phoneNumber) : base(phoneNumber, readTimeout) {
 			if (string.IsNullOrEmpty(modemName)) {
@@ -92,22 +92,22 @@ namespace Galsanor.Comms.Connections {
 			return null;
 		} //getTapiLog
 
-		string findLine(string[] tapiLog, string v, out int lineIdx) {
+		string findLine(string[] tapiLog, string text, out int lineIdx) {
 			lineIdx = 0;
 			while (lineIdx < tapiLog.Length) {
 				var s = tapiLog[lineIdx];
-				if (s.ToLower().Contains(v.ToLower())) return s;
+				if (s.ToLower().Contains(text.ToLower())) return s;
 				lineIdx++;
 			}
 			lineIdx = -1;
 			return null;
 		}
-		string getMsgPart(string stl) {
+		string getMsgPart(string logLine) {
 			var msgDelimiter = " - ";
-			if (stl == null) return null;
+			if (logLine == null) return null;
 
-			int msgDelimIdx = stl.IndexOf(msgDelimiter);
-			if (msgDelimIdx > 0) return stl.Substring(msgDelimIdx + msgDelimiter.Length);
+			int msgDelimIdx = logLine.IndexOf(msgDelimiter);
+			if (msgDelimIdx > 0) return logLine.Substring(msgDelimIdx + msgDelimiter.Length);
 			return null;
 		}
 
@@ -119,16 +119,16 @@ namespace Galsanor.Comms.Connections {
 			DisconnectReason = null;
 			DisconnectMode = DisconnectModes.Unknown;
 
-			var mdm = ModemManager.Instance.GetModemByName(ModemName);
-			if (mdm == null) {
+			var modem = ModemManager.Instance.GetModemByName(ModemName);
+			if (modem == null) {
 				throw new ECommException(ExcSeverity.GeniusError, CommError.SystemError, "модем \"" + ModemName + "\" отключен или не установлен");
 			}
 
-			activeLine = mdm.Line;
-			if (mdm.LoggingEnabled && !string.IsNullOrEmpty(mdm.LogFile)) {
+			activeLine = modem.Line;
+			if (modem.LoggingEnabled && !string.IsNullOrEmpty(modem.LogFile)) {
 				// The log file is truncated before dialing so getTapiLog returns only this
 				// attempt's output.
-				try { File.WriteAllBytes(mdm.LogFile, new byte[0]); } catch { }
+				try { File.WriteAllBytes(modem.LogFile, new byte[0]); } catch { }
 			}
 			activeLine.Open(MediaModes.DataModem);
 			// The handler is attached after Open and before MakeCall, so no state change of this
@@ -136,26 +136,26 @@ namespace Galsanor.Comms.Connections {
 			activeLine.CallStateChanged += OnCallStateChanged;
 
 			try {
-				MakeCallParams mcp = new MakeCallParams();
-				mcp.MediaMode = MediaModes.DataModem;
+				MakeCallParams callParams = new MakeCallParams();
+				callParams.MediaMode = MediaModes.DataModem;
 
 				callCompleted.Reset();
 
 				NumberInfo dialNumber = activeLine.TranslateNumber(PhoneNumber, TranslationOptions.None);
-				activeCall = activeLine.MakeCall(dialNumber.DialableNumber, null, mcp);
+				activeCall = activeLine.MakeCall(dialNumber.DialableNumber, null, callParams);
 				if (activeCall == null) {
 					throw new Exception("ошибка вызова");
 				}
 
 				// Waits up to three minutes; index 0 means closing was requested, 1 means the call
 				// reached a final state, WaitTimeout means neither happened in time.
-				int ihWaited = WaitHandle.WaitAny(new WaitHandle[] { closingEvent, callCompleted }, new TimeSpan(0, 3, 0));
+				int waitResult = WaitHandle.WaitAny(new WaitHandle[] { closingEvent, callCompleted }, new TimeSpan(0, 3, 0));
 				// The log is read right after the wait so it covers the dial attempt; it is null
 				// when logging is off or the file cannot be read.
-				var logs = getTapiLog(mdm);
+				var logs = getTapiLog(modem);
 
-				//ihWaited = 0 при закрытии по Abort - ошибка будет ExcSeverity.Abort
-				if (ihWaited == WaitHandle.WaitTimeout) {
+				//waitResult = 0 при закрытии по Abort - ошибка будет ExcSeverity.Abort
+				if (waitResult == WaitHandle.WaitTimeout) {
 					throw new ECommException(ExcSeverity.GeniusError, CommError.ModemConnectionFailed, $"соединение не установлено за отведенное время");
 				}
 
@@ -197,7 +197,7 @@ namespace Galsanor.Comms.Connections {
 				if (e is ECommException) {
 					throw e;
 				} else {
-					var logs = getTapiLog(mdm);
+					var logs = getTapiLog(modem);
 					// The stack trace stands in for the log when no TAPI log can be read.
 					if (string.IsNullOrEmpty(logs)) logs = e.StackTrace;
 					throw new ECommException(ExcSeverity.GeniusError, CommError.ModemConnectionFailed, e.Message, logs);
@@ -250,17 +250,17 @@ namespace Galsanor.Comms.Connections {
 				case DisconnectModes.DoNotDisturb: return "режим 'не беспокоить'";
 				case DisconnectModes.Canceled: return "звонок отменён";
 				// Modes with no text are shown as their numeric value in hex, e.g. 0x00000100.
-				default: return "0x" + ((int)(dm)).ToString("X8");
+				default: return "0x" + ((int)dm).ToString("X8");
 			} //switch
 		} //translateDisconnectReason
 
 		public DisconnectModes DisconnectMode {
 			get {
-				return _dm;
+				return disconnectMode;
 			}
 			// Setting the mode always rebuilds DisconnectReason, so the two stay consistent.
 			private set {
-				_dm = value;
+				disconnectMode = value;
 				describeDisconnect();
 			}
 		}
@@ -287,18 +287,18 @@ namespace Galsanor.Comms.Connections {
 		/// Raised on a TAPI thread; the lock serialises updates to DisconnectMode and
 		/// DisconnectReason.
 		/// </summary>
-		internal void OnCallStateChanged(object sender, CallStateEventArgs csea) {
+		internal void OnCallStateChanged(object sender, CallStateEventArgs e) {
 			lock (sync) {
 				var line = (TapiLine)sender;
-				if (csea.CallState == CallState.Disconnected) {
-					var dcsea = ((DisconnectedCallStateEventArgs)csea);
+				if (e.CallState == CallState.Disconnected) {
+					var disconnected = (DisconnectedCallStateEventArgs)e;
 					// Disconnected is handled before the signal below, so InternalOpen sees the
 					// reason once it wakes.
-					DisconnectMode = dcsea.Mode;
+					DisconnectMode = disconnected.Mode;
 				}
 
-				if (csea.CallState == CallState.Connected || csea.CallState == CallState.Idle
-					 || csea.CallState == CallState.Disconnected) {
+				if (e.CallState == CallState.Connected || e.CallState == CallState.Idle
+					 || e.CallState == CallState.Disconnected) {
 					callCompleted.Set();
 				}
 			}

@@ -31,20 +31,20 @@ namespace Galsanor.Comms.Win {
 			LogFile = null;
 			bool discard = false;
 			// Read-only lookup; the access flag is passed by ref only because the method needs it.
-			RegistryKey tk = ModemManager.Instance.findModemKey(line.Name, ref discard);
-			if (tk != null) {
+			RegistryKey key = ModemManager.Instance.findModemKey(line.Name, ref discard);
+			if (key != null) {
 				try {
-					Port = Convert.ToString(tk.GetValue("attachedTo"));
-					Byte[] data = (Byte[])tk.GetValue("Logging", null);
+					Port = Convert.ToString(key.GetValue("attachedTo"));
+					Byte[] data = (Byte[])key.GetValue("Logging", null);
 					// Logging is a binary value; only a non-empty value whose first byte is
 					// nonzero counts as on.
 					loggingEnabled = (data != null) && (data.Length != 0) && (data[0] != 0);
-					LogFile = Convert.ToString(tk.GetValue("LoggingPath"));
+					LogFile = Convert.ToString(key.GetValue("LoggingPath"));
 				}
 				catch {
 				}
 				finally {
-					tk.Close();
+					key.Close();
 				}
 			}
 		}
@@ -55,25 +55,25 @@ namespace Galsanor.Comms.Win {
 				// Setting the current value does no registry access.
 				if (value == loggingEnabled) return;
 
-				bool daWrite = true;
-				RegistryKey tk = ModemManager.Instance.findModemKey(line.Name, ref daWrite);
+				bool writeAccess = true;
+				RegistryKey key = ModemManager.Instance.findModemKey(line.Name, ref writeAccess);
 				// Without write access the change is silently dropped and LoggingEnabled keeps its
 				// old value.
-				if (tk == null || daWrite == false) return;
+				if (key == null || writeAccess == false) return;
 
 				try {
-					tk.SetValue("Logging", new Byte[] { (value ? (Byte)1 : (Byte)0) });
+					key.SetValue("Logging", new Byte[] { (value ? (Byte)1 : (Byte)0) });
 					if (value) {
 						LogFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows)
 							, "ModemLogs", "ModemLog_" + line.Name + ".txt");
-						tk.SetValue("LoggingPath", LogFile);
+						key.SetValue("LoggingPath", LogFile);
 					}
 					// Updated only after the registry writes succeed, so a throwing SetValue
 					// leaves the cached flag unchanged.
 					loggingEnabled = value;
 				}
 				finally {
-					tk.Close();
+					key.Close();
 				}
 			}
 		}
@@ -96,8 +96,7 @@ namespace Galsanor.Comms.Win {
 		}
 
 		public override string ToString() {
-			String port = this.Port;
-			return Name + (String.IsNullOrEmpty(port) ? "" : " (" + port + ")");
+			return Name + (String.IsNullOrEmpty(Port) ? "" : " (" + Port + ")");
 		}
 
 	}

@@ -67,24 +67,24 @@ namespace Galsanor.Comms.Win {
 			if (RegKeyModems == null)
 				return null;
 
-			RegistryKey tk = null;
+			RegistryKey key = null;
 			try {
-				foreach (string t in RegKeyModems.GetSubKeyNames()) {
+				foreach (string subKeyName in RegKeyModems.GetSubKeyNames()) {
 					// modem keys should be numeric
-					if (t.StartsWith("0")) {
+					if (subKeyName.StartsWith("0")) {
 						try {
-							tk = RegKeyModems.OpenSubKey(t, writeAccess);
+							key = RegKeyModems.OpenSubKey(subKeyName, writeAccess);
 						}
 						catch (System.Security.SecurityException) {
 							writeAccess = false;
-							tk = RegKeyModems.OpenSubKey(t, false);
+							key = RegKeyModems.OpenSubKey(subKeyName, false);
 						}
-						String name = Convert.ToString(tk.GetValue("FriendlyName"));
+						String name = Convert.ToString(key.GetValue("FriendlyName"));
 						if (!String.IsNullOrEmpty(name) && name == modemName) {
 							// The caller owns the returned key and must close it.
-							return tk;
+							return key;
 						}
-						tk.Close();
+						key.Close();
 					}
 				}
 			}
@@ -125,9 +125,7 @@ namespace Galsanor.Comms.Win {
 		[DllImport("kernel32", SetLastError = true)]
 		static extern bool FreeLibrary(IntPtr hModule);
 		private static void UnloadModule(string moduleName) {
-			List<Object> pms = new List<Object>();
 			foreach (ProcessModule pm in Process.GetCurrentProcess().Modules) {
-				pms.Add(pm);
 				if (pm.ModuleName.Equals(moduleName, StringComparison.OrdinalIgnoreCase))
 					FreeLibrary(pm.BaseAddress);
 			}
