@@ -932,7 +932,7 @@ namespace Galsanor.DAS.UI
             }
             actionRead.Enabled = canReadTag || canReadHDA || canReadUnknown;
             // Write needs exactly one selected non-archive item that is not read-only.
-            actionWrite.Enabled = canReadTag && cfgView.SelectedNodes.Count == 1 && (cfgView.SelectedNode.Tag as AdvNode).CfgNode as CItem != null && (cfgView.SelectedNode.Tag as AdvNode).CfgNode as CItem != null &&
+            actionWrite.Enabled = canReadTag && cfgView.SelectedNodes.Count == 1 && (cfgView.SelectedNode.Tag as AdvNode).CfgNode as CItem != null &&
                 ((cfgView.SelectedNode.Tag as AdvNode).CfgNode as CItem).accessRights != OPCAccess.ReadOnly;
 
             cfgView.GridLineStyle = runtimeServerState ? GridLineStyle.HorizontalAndVertical : GridLineStyle.None;
@@ -1175,14 +1175,14 @@ namespace Galsanor.DAS.UI
             if (tagsToProcess.Count == 0)
                 return;
 
-            object ioResult1;
+            object ioResult;
             DialogResult dlgRes = DialogResult.OK;
 
-            processUIDataExchange(ioTask, out ioResult1, out dlgRes);
-            if (ioResult1 is Exception)
+            processUIDataExchange(ioTask, out ioResult, out dlgRes);
+            if (ioResult is Exception)
             {
                 MessageBox.Show(
-                    (ioResult1 as Exception).Message,
+                    (ioResult as Exception).Message,
                     Application.ProductName, 
                     MessageBoxButtons.OK, 
                     MessageBoxIcon.Error);
@@ -1190,7 +1190,7 @@ namespace Galsanor.DAS.UI
             }
             if (dlgRes == DialogResult.OK) // if user not pressed ESCape
             {
-                bool mainCommOk = ioResult1 is Int32 && HRESULTS.Succeeded((Int32)ioResult1);
+                bool mainCommOk = ioResult is Int32 && HRESULTS.Succeeded((Int32)ioResult);
                 
                 this.cfgView.BeginUpdate();
                 int selElemIdx = -1;
@@ -1240,10 +1240,10 @@ namespace Galsanor.DAS.UI
                         // becomes "0xFFFFFFFF".
                         switch (hist_task.errors[selElemIdx])
                         {
-                            case unchecked((int)0x80004005): qualityStr = "E_FAIL"; break;
-                            case 0: qualityStr = "S_OK"; break;
-                            case 1: qualityStr = "S_FALSE"; break;
-                            case 0x40041002: qualityStr = "OPC_S_NODATA"; break;
+                            case HRESULTS.E_FAIL: qualityStr = "E_FAIL"; break;
+                            case HRESULTS.S_OK: qualityStr = "S_OK"; break;
+                            case HRESULTS.S_FALSE: qualityStr = "S_FALSE"; break;
+                            case HRESULTS.OPC_S_NODATA: qualityStr = "OPC_S_NODATA"; break;
                             default: qualityStr = "0x" + hist_task.errors[selElemIdx].ToString("X8"); break;
                         }
                         if (mainCommOk && HRESULTS.Succeeded(hist_task.errors[selElemIdx]))
@@ -1411,10 +1411,10 @@ namespace Galsanor.DAS.UI
                     string s = "ошибка записи";
                     switch (ioTask.errors[0])
                     {
-                        // 0x80004005 keeps the plain text with no suffix.
-                        case unchecked((int)0x80004005): break;
-                        case unchecked((int)0xC0040006): s += ": защита"; break;
-                        case unchecked((int)0xC004000B): s += ": недопустимое значение"; break;
+                        // E_FAIL keeps the plain text with no suffix.
+                        case HRESULTS.E_FAIL: break;
+                        case HRESULTS.OPC_E_BADRIGHTS: s += ": защита"; break;
+                        case HRESULTS.OPC_E_RANGE: s += ": недопустимое значение"; break;
                         default: s += " 0x" + ioTask.errors[0].ToString("X8"); break;
                     }
                     MessageBox.Show(s, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
@@ -1863,36 +1863,36 @@ namespace Galsanor.DAS.UI
             cfgView.EndUpdate();
         }
 
-/// <summary>
-/// Reaches private PropertyGrid members by reflection. Any failure returns false and leaves the
-/// grid unchanged.
-/// </summary>
-private bool resizePropGridDescriptionArea(ref PropertyGrid grid, int nNumLines)
-    {
-        try
+        /// <summary>
+        /// Reaches private PropertyGrid members by reflection. Any failure returns false and leaves the
+        /// grid unchanged.
+        /// </summary>
+        private bool resizePropGridDescriptionArea(ref PropertyGrid grid, int nNumLines)
         {
-            foreach (Control c in (Control.ControlCollection) grid.GetType().GetProperty("Controls").GetValue(grid, null))
+            try
             {
-                Type ctlType = c.GetType();
-                if (ctlType.Name == "DocComment")
+                foreach (Control c in (Control.ControlCollection) grid.GetType().GetProperty("Controls").GetValue(grid, null))
                 {
-                    // Set # of lines displayed in the Description area
-                    ctlType.GetProperty("Lines").SetValue(c, nNumLines, null);
-                    // Signal that the User has adjusted the Description area size
-                    ctlType.BaseType.GetField("userSized",
-                        BindingFlags.Instance | BindingFlags.NonPublic).SetValue(c, (bool) true);
+                    Type ctlType = c.GetType();
+                    if (ctlType.Name == "DocComment")
+                    {
+                        // Set # of lines displayed in the Description area
+                        ctlType.GetProperty("Lines").SetValue(c, nNumLines, null);
+                        // Signal that the User has adjusted the Description area size
+                        ctlType.BaseType.GetField("userSized",
+                            BindingFlags.Instance | BindingFlags.NonPublic).SetValue(c, true);
+                    }
                 }
+                // Force Property Grid to repaint itself
+                grid.GetType().InvokeMember("OnLayoutInternal",
+                    BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.InvokeMethod, null, grid, new object[] { false });
+                return true;
             }
-            // Force Property Grid to repaint itself
-            grid.GetType().InvokeMember("OnLayoutInternal",
-                BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.InvokeMethod, null, grid, new object[] { false });
-            return true;
+            catch (System.Exception)
+            {
+                return false;
+            }
         }
-        catch (System.Exception)
-        {
-            return false;
-        }
-    }
 
         /// <summary>
         /// Trace or Debug is sent to the server and stored as MinLogLevel in the exe config, which
