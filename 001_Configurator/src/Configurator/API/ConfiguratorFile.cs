@@ -146,7 +146,7 @@ namespace Configurator.API
 						}
 						else
 						{
-							// Throws if no container in containers has this ordinal.
+							// Throws if no container has this ordinal.
 							var tag = containers.First(x => x.Ordinal == dataTagGroup.Key);
 							XElement dataTagGroupEl = new XElement("TagGroup");
 							dataTagGroupEl.Add(new XAttribute("Ordinal", dataTagGroup.Key));
